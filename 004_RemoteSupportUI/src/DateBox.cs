@@ -23,7 +23,7 @@ using System.Globalization;
 /// <see cref="ToolStripDropDown"/>: the popup sizes itself to the calendar and takes the border,
 /// so the calendar paints edge to edge instead of sitting in a window inside a window.
 /// </remarks>
-public class DateBox : Control
+public partial class DateBox : Control
 {
     private readonly Theme _t;
     /// <summary>
@@ -202,7 +202,7 @@ public class DateBox : Control
 /// One month of days: a rounded cell, the accent fill for the chosen day, the alternate surface
 /// for the one under the pointer or the keyboard, and a ring to mark today.
 /// </summary>
-public sealed class CalendarView : Control
+public sealed partial class CalendarView : Control
 {
     private readonly Theme _t;
     private DateTime _month;       // the first of the month on screen

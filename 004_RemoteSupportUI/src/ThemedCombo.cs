@@ -11,7 +11,7 @@ namespace RemoteSupport.UI;
 /// Owner-drawn drop-down list with themed items, a custom chevron and the
 /// rounded control outline painted on top of the native frame.
 /// </summary>
-public class ThemedCombo : ComboBox
+public partial class ThemedCombo : ComboBox
 {
     readonly Theme _t;
     const int WM_PAINT = 0x000F;
