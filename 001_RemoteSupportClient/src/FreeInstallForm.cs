@@ -100,11 +100,11 @@ public sealed class FreeInstallForm : Form
         intro.Height = MeasurePara(intro.Text, _t.Small, inner) + 6;
 
         var pwLabel = Caption(_basic ? "Unattended password (8+ characters, or blank)" : "Unattended password (8+ characters)");
-        _pw = new InputBox(_t, password: true, biometric: false, radius: 40) { Dock = DockStyle.Top };
+        _pw = new InputBox(_t, password: true) { Dock = DockStyle.Top };
         _pw.Height = _pw.Box.PreferredHeight + 16;
 
         var againLabel = Caption("Type it again");
-        _again = new InputBox(_t, password: true, biometric: false, radius: 40) { Dock = DockStyle.Top };
+        _again = new InputBox(_t, password: true) { Dock = DockStyle.Top };
         _again.Height = _again.Box.PreferredHeight + 16;
 
         _status = new Label
@@ -160,7 +160,7 @@ public sealed class FreeInstallForm : Form
         {
             Directory.CreateDirectory(Launcher.CacheRoot);
             var setup = Launcher.PrepareSetup(slug);
-            var rc = await Launcher.RunInstallerAsync(setup, silent: false, Log: LauncherForm.InstallLog, elevate: true);
+            var rc = await Launcher.RunInstallerAsync(setup, unattended: false, log: LauncherForm.InstallLog, free: true);
             if (rc == 0) { try { Directory.Delete(setup, true); } catch { } }
             return rc;
         };

@@ -8,6 +8,9 @@ static class Program
     [STAThread]
     static void Main(string[] args)
     {
+        // Where a downloaded copy keeps what it fetched: last.json, each company's branding, setup files.
+        Launcher.CacheRoot ??= Path.Combine(DeviceIdentity.UserDir, "Downloaded");
+
         // Build helper: writes the branded icon to the path that follows the switch.
         int iconAt = Array.IndexOf(args, "--write-icon");
         if (iconAt >= 0)

@@ -1,0 +1,293 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace RemoteSupport.Shared;
+
+// The messages a device and the support server exchange over the device WebSocket, and the one
+// wire format they travel in (Wire). The stand-in server compiles this same file.
+
+/// What kind of program is on the other end of a device link.
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum DeviceRole { Client, Agent }
+
+// ---- Device -> server ------------------------------------------------------------------------
+
+/// The first message on every connection: who this is and what it can do.
+public sealed class HelloMsg
+{
+    public string DeviceId { get; set; } = "";
+    public DeviceRole Role { get; set; }
+    public string TenantKey { get; set; } = "";
+    /// The computer's name: how the server pairs a customer's tray app with the agent on the same computer.
+    public string MachineName { get; set; } = "";
+    public List<string> Can { get; set; } = new();
+    public string BrandHash { get; set; } = "";
+    public GivenPerson? InstalledFor { get; set; }
+}
+
+/// The branding this device now has, when it changed while connected.
+public sealed class BrandHashMsg
+{
+    public string Hash { get; set; } = "";
+}
+
+/// Asking for a technician. Screenshot is a JPEG (base64 in the JSON), or null.
+public sealed class CallRequestMsg
+{
+    public string Name { get; set; } = "";
+    public string Subject { get; set; } = "";
+    public string Details { get; set; } = "";
+    public string Email { get; set; } = "";
+    public byte[]? Screenshot { get; set; }
+}
+
+public sealed class CancelCallMsg { }
+
+public sealed class ChatSendMsg
+{
+    public string From { get; set; } = "";
+    public string Text { get; set; } = "";
+}
+
+/// Unattended access on or off; Minutes is how long it stays on, 0 for no end.
+public sealed class SetUnattendedMsg
+{
+    public bool On { get; set; }
+    public int Minutes { get; set; }
+}
+
+/// The unattended password; "" removes it.
+public sealed class SetUnattendedPasswordMsg
+{
+    public string Password { get; set; } = "";
+}
+
+/// A one-time code for somebody outside the company; For says who it is for.
+public sealed class OutsiderCodeRequestMsg
+{
+    public string For { get; set; } = "";
+}
+
+public sealed class OutsiderCodeCancelMsg { }
+
+/// The customer's answer to "may the technician hear you?".
+public sealed class VoiceMicAnswerMsg
+{
+    public bool Allow { get; set; }
+}
+
+public sealed class ClientUninstallingMsg { }
+
+/// This program is going away on purpose (Exit), not dropping.
+public sealed class ClosingMsg { }
+
+// ---- Server -> device ------------------------------------------------------------------------
+
+/// The server took the hello: the device is connected.
+public sealed class WelcomeMsg { }
+
+/// The server will not serve this device; Reason is a sentence for the customer.
+public sealed class RefusedMsg
+{
+    public string Reason { get; set; } = "";
+}
+
+public sealed class UnattendedStateMsg
+{
+    public bool On { get; set; }
+    /// When it switches itself off; null for no end.
+    public DateTimeOffset? UntilUtc { get; set; }
+    public bool HasPassword { get; set; }
+    /// Why the last password asked for was not taken, "" when it was (or none was asked for).
+    public string PasswordProblem { get; set; } = "";
+    public bool AgentOnline { get; set; }
+    public bool AwaitingConfirm { get; set; }
+}
+
+/// Whether one-time codes are allowed here, and who the live code is for ("" for none).
+public sealed class OutsiderStateMsg
+{
+    public bool Allowed { get; set; }
+    public string LiveFor { get; set; } = "";
+}
+
+/// A one-time code (Code, nine digits), or why none was made (Error).
+public sealed class OutsiderCodeMsg
+{
+    public string Error { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string For { get; set; } = "";
+    public DateTime? ExpiresUtc { get; set; }
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum CallStatus { Ringing, Accepted, Cancelled, Ended }
+
+public sealed class CallInfo
+{
+    public CallStatus Status { get; set; }
+    public string AcceptedBy { get; set; } = "";
+}
+
+public sealed class CallUpdateMsg
+{
+    public CallInfo Call { get; set; } = new();
+}
+
+/// A chat line: a technician's, or the customer's own coming back (FromTech false).
+public sealed class ChatMsg
+{
+    public bool FromTech { get; set; }
+    public string From { get; set; } = "";
+    public string Text { get; set; } = "";
+    public DateTimeOffset Ts { get; set; }
+}
+
+/// A technician is connecting: start the Host with this session and token.
+public sealed class StartSessionMsg
+{
+    public string SessionId { get; set; } = "";
+    public string HostToken { get; set; } = "";
+    public string TechnicianName { get; set; } = "";
+    public string VisitorCompany { get; set; } = "";
+    public bool AskConsent { get; set; }
+    public bool ShowNotice { get; set; }
+}
+
+public sealed class SessionStateMsg
+{
+    public string SessionId { get; set; } = "";
+    public bool Active { get; set; }
+    /// The technician's connection dropped and the session is waiting for it.
+    public bool Held { get; set; }
+    /// The technician is listening to this computer's sound.
+    public bool Listening { get; set; }
+    public string TechnicianName { get; set; } = "";
+}
+
+public sealed class AudioStatusMsg
+{
+    public bool Listening { get; set; }
+    public string Error { get; set; } = "";
+}
+
+/// A file the technician sent to this computer or took from it.
+public sealed class FileActivityMsg
+{
+    public bool ToComputer { get; set; }
+    public string Name { get; set; } = "";
+    /// Where it was saved, or where it came from.
+    public string Folder { get; set; } = "";
+
+    public string Describe(string tech)
+    {
+        var who = string.IsNullOrWhiteSpace(tech) ? "The technician" : tech;
+        var where = Folder.Length == 0 ? "" : (ToComputer ? " It was saved in " : " It came from ") + Folder + ".";
+        return (ToComputer ? $"{who} sent the file {Name} to this computer." : $"{who} copied the file {Name} from this computer.") + where;
+    }
+}
+
+public sealed class RecordingStateMsg
+{
+    public bool On { get; set; }
+    public string By { get; set; } = "";
+}
+
+/// Somebody with a one-time code connected (or left).
+public sealed class OutsiderJoinedMsg
+{
+    /// Who the code was for.
+    public string Name { get; set; } = "";
+    public bool Left { get; set; }
+
+    public string Describe()
+    {
+        var who = string.IsNullOrWhiteSpace(Name) ? "The person you gave a code to" : Name;
+        return Left
+            ? $"{who} has disconnected. The code cannot be used again."
+            : $"{who} has connected to this computer with the code you gave them.";
+    }
+}
+
+/// A technician talking through the speakers; Mic is asking, on, declined or unavailable.
+public sealed class VoiceStateMsg
+{
+    public bool Call { get; set; }
+    public string Technicians { get; set; } = "";
+    public string Detail { get; set; } = "";
+    public string Mic { get; set; } = "";
+}
+
+public sealed class SessionEndedMsg
+{
+    public string SessionId { get; set; } = "";
+}
+
+/// The company's branding as it now is; Hash names this version of it. LogoData is the logo
+/// file's bytes (saved under Look.Logo), or null when there is none.
+public sealed class BrandingMsg
+{
+    public string Hash { get; set; } = "";
+    public Branding Look { get; set; } = new();
+    public byte[]? LogoData { get; set; }
+}
+
+/// The wire format: every WebSocket text frame is one JSON object, {"type":"<name>", ...fields}.
+public static class Wire
+{
+    private static readonly (string Name, Type Type)[] Table =
+    {
+        ("hello", typeof(HelloMsg)),
+        ("brandHash", typeof(BrandHashMsg)),
+        ("callRequest", typeof(CallRequestMsg)),
+        ("cancelCall", typeof(CancelCallMsg)),
+        ("chatSend", typeof(ChatSendMsg)),
+        ("setUnattended", typeof(SetUnattendedMsg)),
+        ("setUnattendedPassword", typeof(SetUnattendedPasswordMsg)),
+        ("outsiderCodeRequest", typeof(OutsiderCodeRequestMsg)),
+        ("outsiderCodeCancel", typeof(OutsiderCodeCancelMsg)),
+        ("voiceMicAnswer", typeof(VoiceMicAnswerMsg)),
+        ("clientUninstalling", typeof(ClientUninstallingMsg)),
+        ("closing", typeof(ClosingMsg)),
+        ("welcome", typeof(WelcomeMsg)),
+        ("refused", typeof(RefusedMsg)),
+        ("unattendedState", typeof(UnattendedStateMsg)),
+        ("outsiderState", typeof(OutsiderStateMsg)),
+        ("outsiderCode", typeof(OutsiderCodeMsg)),
+        ("callUpdate", typeof(CallUpdateMsg)),
+        ("chat", typeof(ChatMsg)),
+        ("startSession", typeof(StartSessionMsg)),
+        ("sessionState", typeof(SessionStateMsg)),
+        ("audioStatus", typeof(AudioStatusMsg)),
+        ("fileActivity", typeof(FileActivityMsg)),
+        ("recordingState", typeof(RecordingStateMsg)),
+        ("outsiderJoined", typeof(OutsiderJoinedMsg)),
+        ("voiceState", typeof(VoiceStateMsg)),
+        ("sessionEnded", typeof(SessionEndedMsg)),
+        ("branding", typeof(BrandingMsg)),
+    };
+
+    public static string NameOf(Type t) =>
+        Table.FirstOrDefault(e => e.Type == t).Name ?? throw new ArgumentException("Not a wire message: " + t.Name);
+
+    public static Type? TypeOf(string name) =>
+        Table.FirstOrDefault(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Type;
+
+    public static string Encode(object msg)
+    {
+        var body = JsonSerializer.Serialize(msg, msg.GetType(), Json.Options);
+        var head = "{\"type\":" + JsonSerializer.Serialize(NameOf(msg.GetType()));
+        return body == "{}" ? head + "}" : head + "," + body.Substring(1);
+    }
+
+    /// The message in a frame, or null when it is not one this side knows.
+    public static object? Decode(string frame)
+    {
+        using var doc = JsonDocument.Parse(frame);
+        if (doc.RootElement.ValueKind != JsonValueKind.Object
+            || !doc.RootElement.TryGetProperty("type", out var type) || type.ValueKind != JsonValueKind.String
+            || TypeOf(type.GetString()!) is not { } t)
+            return null;
+        return doc.RootElement.Deserialize(t, Json.Options);
+    }
+}
