@@ -1,6 +1,7 @@
 using System.Text.Json;
 using RemoteSupport.Client;
 using RemoteSupport.Shared;
+using RemoteSupport.UI;
 using Xunit;
 
 namespace RemoteSupport.Tests;
@@ -9,9 +10,14 @@ namespace RemoteSupport.Tests;
 [Collection("Windows")]
 public class ClientTests : IDisposable
 {
+    private readonly StandInServer _server;
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rs-client-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    public ClientTests() => Launcher.CacheRoot = Path.Combine(_dir, "cache");
+    public ClientTests(StandInServer server)
+    {
+        _server = server;
+        Launcher.CacheRoot = Path.Combine(_dir, "cache");
+    }
     public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
 
     private string Exe(string name, string? zone = null)
@@ -78,13 +84,73 @@ public class ClientTests : IDisposable
         Assert.Same(before, GivenPerson.Make(" ada", "LOVELACE ", "ada@example.com", before));
     }
 
+    private static T? Find<T>(Control root, Func<T, bool> which) where T : Control =>
+        root.Controls.Cast<Control>().Select(c => c is T t && which(t) ? t : Find(c, which)).FirstOrDefault(c => c is not null);
+
     [Fact]
-    public void WriteIconMakesAnIcoOfTheBranding()
+    public void WriteIconSwitchWritesTheBrandedIcon()
     {
         var ico = Path.Combine(_dir, "out", "brand.ico");
-        Assert.True(BrandIcon.WriteIcoFile(new Branding { CompanyName = "Northwind" }, ico));
+        Assert.Equal(0, StandInServer.RunClient(Path.Combine(_dir, "app"), "RemoteSupport.Client.exe", "--write-icon", ico));
         using var icon = new Icon(ico, 32, 32);
         Assert.Equal(32, icon.Width);
+        Assert.Equal(2, StandInServer.RunClient(Path.Combine(_dir, "app"), "RemoteSupport.Client.exe", "--write-icon"));
+    }
+
+    [Fact]
+    public void IdentifySwitchTellsWhoseCopyItIsAndFetchesItsBranding()
+    {
+        var app = Directory.CreateDirectory(Path.Combine(_dir, "download")).FullName;
+        File.WriteAllText(Path.Combine(app, "RemoteSupport_northwind-help.exe:Zone.Identifier"),
+            $"[ZoneTransfer]\r\nZoneId=3\r\nHostUrl={_server.Origin}/download/northwind-help/RemoteSupport_northwind-help.exe\r\n");
+        var json = Path.Combine(_dir, "id.json");
+
+        Assert.Equal(0, StandInServer.RunClient(app, "RemoteSupport_northwind-help.exe", "--identify", json));
+
+        var id = JsonDocument.Parse(File.ReadAllText(json)).RootElement;
+        Assert.Equal("northwind-help", id.GetProperty("slug").GetString());
+        Assert.Equal("Northwind Help", id.GetProperty("company").GetString());
+        Assert.Equal(_server.Origin, id.GetProperty("url").GetString());
+        Assert.True(id.GetProperty("hasKey").GetBoolean());
+        Assert.True(File.Exists(Path.Combine(id.GetProperty("cache").GetString()!, "northwind-help", "branding", "logo.png")));
+    }
+
+    [Fact]
+    public void FetchNamesAnUnknownCompanyAndFallsBackToTheCachedBranding()
+    {
+        var (none, why) = Launcher.FetchBrandingAsync(new Launcher.Identity(_server.Origin, "nobody-here", "")).Result;
+        Assert.Null(none);
+        Assert.Equal("\"nobody-here\" is not a company this server supports, or its support has been switched off.", why);
+
+        var (fetched, _) = Launcher.FetchBrandingAsync(new Launcher.Identity(_server.Origin, "northwind-help", "")).Result;
+        Assert.True(fetched!.HasLogo);
+        var (kept, offline) = Launcher.FetchBrandingAsync(new Launcher.Identity("http://127.0.0.1:9", "northwind-help", "")).Result;
+        Assert.Equal(("Northwind Help", ""), (kept!.CompanyName, offline));
+        var (lost, unreachable) = Launcher.FetchBrandingAsync(new Launcher.Identity("http://127.0.0.1:9", "contoso-free", "")).Result;
+        Assert.Null(lost);
+        Assert.StartsWith("Could not reach http://127.0.0.1:9.", unreachable);
+        Assert.Contains("secure", Launcher.FetchBrandingAsync(new Launcher.Identity("http://help.example.com", "northwind-help", "")).Result.Error);
+    }
+
+    [Fact]
+    public void TheLauncherOffersHelpNowOrTheRunningCopy()
+    {
+        var (brand, _) = Launcher.FetchBrandingAsync(new Launcher.Identity(_server.Origin, "northwind-help", "")).Result;
+        using (var form = new LauncherForm(brand!, "northwind-help", canInstall: false, installed: false))
+        {
+            form.Show();
+            Find<RoundButton>(form, b => b.Text == "Get help now")!.PerformClick();
+            Assert.Equal(LauncherForm.Outcome.RunNow, form.Result);
+        }
+        using (var form = new LauncherForm(brand!, "northwind-help", canInstall: false, installed: false, alreadyRunning: true))
+        {
+            form.Show();
+            Find<RoundButton>(form, b => b.Text == "Open it")!.PerformClick();
+            Assert.Equal(LauncherForm.Outcome.OpenRunning, form.Result);
+        }
+
+        Launcher.PrepareRunNow("northwind-help");   // a build folder carries no payload: nothing to extract
+        Assert.False(Directory.Exists(Path.Combine(Launcher.BrandDir("northwind-help"), "bin")));
     }
 
     [Fact]

@@ -148,6 +148,3 @@ public class UiTests
         Assert.IsType<ThemedMenuRenderer>(more.DropDown.Renderer);
     }
 }
-
-[CollectionDefinition("Windows", DisableParallelization = true)]
-public class WindowsCollection { }

@@ -31,7 +31,14 @@ public sealed class AskCompanyDialog : Form
     /// What was typed, or null when the person cancelled.
     public static string? Ask(string prompt)
     {
-        using var d = new AskCompanyDialog(prompt);
-        return d.ShowDialog() == DialogResult.OK ? d._code.Value : null;
+        // The dialog installs the window thread's synchronisation context; the caller goes on to
+        // wait for the branding fetch on this thread, which would then never resume.
+        var before = SynchronizationContext.Current;
+        try
+        {
+            using var d = new AskCompanyDialog(prompt);
+            return d.ShowDialog() == DialogResult.OK ? d._code.Value : null;
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(before); }
     }
 }
