@@ -216,7 +216,7 @@ sealed class ApplicationContextHidden : ApplicationContext
 {
     public ApplicationContextHidden(Form f)
     {
-        MainForm = f;
+        // Not made the context's MainForm: Application.Run would show it.
         f.FormClosed += (_, _) => ExitThread();
     }
 }
