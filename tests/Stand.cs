@@ -14,13 +14,21 @@ public sealed class StandInServer : IDisposable
     public string DataDir { get; }
     private readonly Process _server;
 
-    public StandInServer()
+    public StandInServer() : this(null) { }
+
+    /// A server at the given origin, or at a free port.
+    internal StandInServer(string? origin)
     {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        Origin = "http://127.0.0.1:" + port;
+        // Everything the programs keep for the user goes to a folder of the tests' own.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "rs-user-" + Process.GetCurrentProcess().Id));
+        if (origin is null)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            origin = "http://127.0.0.1:" + ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+        }
+        Origin = origin;
         DataDir = Path.Combine(Path.GetTempPath(), "rs-data-" + Guid.NewGuid().ToString("N"));
         foreach (var f in Directory.GetFiles(Path.Combine(Root, "stubs", "SupportServer", "data"), "*", SearchOption.AllDirectories))
         {

@@ -303,6 +303,13 @@ public sealed class MainForm : Form
         actionCard.Controls.Add(welcome);
 
         canvas.Controls.Add(chatCard);
+        // The window's line for unattended access: the switch and what it means now.
+        var unattendedRow = new Panel { Dock = DockStyle.Top, Height = 92, BackColor = Color.Transparent, Padding = new Padding(4, 10, 4, 4) };
+        _unattendedBox.Dock = DockStyle.Top; _unattendedBox.ForeColor = _t.Ink;
+        _unattendedNote.Dock = DockStyle.Fill; _unattendedNote.ForeColor = _t.Muted; _unattendedNote.Font = _t.Small;
+        unattendedRow.Controls.Add(_unattendedNote);
+        unattendedRow.Controls.Add(_unattendedBox);
+        canvas.Controls.Add(unattendedRow);
         canvas.Controls.Add(new Panel { Dock = DockStyle.Top, Height = 14, BackColor = Color.Transparent });
         canvas.Controls.Add(actionCard);
 

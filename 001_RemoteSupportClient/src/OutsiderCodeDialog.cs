@@ -239,6 +239,7 @@ public sealed class OutsiderCodeDialog : WinForms.Form
         string problem = OutsiderAccess.ForProblem(_for.Box.Text);
         if (problem.Length > 0)
         {
+            _askHint.ForeColor = _t.BadText;
             _askHint.Text = problem;
             _for.Box.Focus();
             return;

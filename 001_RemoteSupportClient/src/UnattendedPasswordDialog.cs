@@ -25,7 +25,7 @@ public sealed class UnattendedPasswordDialog : Form
         Text = "Unattended password";
         ClientSize = new Size(460, 360);
         FormBorderStyle = FormBorderStyle.FixedDialog;
-        StartPosition = FormStartPosition.CenterParent;
+        StartPosition = FormStartPosition.CenterScreen;
         MaximizeBox = MinimizeBox = false;
         Font = t.Body;
         BackColor = t.Mist;
