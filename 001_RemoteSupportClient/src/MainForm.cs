@@ -642,7 +642,6 @@ public sealed class MainForm : Form
     // for, acted on once, when the state from the server is known.
     private void ApplyInstallerRequestOnce()
     {
-        if (_unattendedOn) return;
         try
         {
             var marker = Path.Combine(DeviceIdentity.UserDir, "unattended-requested-applied");
@@ -652,6 +651,8 @@ public sealed class MainForm : Form
             if (k?.GetValue("UnattendedRequested") is not int req || req != 1) return;
             Directory.CreateDirectory(DeviceIdentity.UserDir);
             File.WriteAllText(marker, DateTimeOffset.Now.ToString("o"));
+            // Already on: the request is met, and marked so, so a later switch-off stays off.
+            if (_unattendedOn) return;
             _link.Send(new SetUnattendedMsg { On = true });
             AppendSystem("This computer was installed with unattended access requested, so it has been switched on.");
         }

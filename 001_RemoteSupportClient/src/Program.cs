@@ -115,7 +115,7 @@ static class Program
             // says where to find it.
             if (hideAtStart) return;
             if (RunningCopy.AskToOpen()) return;
-            var shown = Branding.Load();
+            var shown = named ?? Branding.Load();
             if (!shown.Free)
                 MessageBox.Show(shown.ProductName + " is already running on this PC. Look for its icon by the clock: right-click it to request support.",
                     shown.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
