@@ -256,9 +256,10 @@ public class TrayTests : IDisposable
         Assert.Contains("A code was made for Smith & Co Accountants.", Log);
         Assert.Contains(OutsiderAccess.Format(code), Field<string>(dialog, "_message"));
 
-        // The server says the code is gone, as it does when it runs out.
-        Tech("send", new { type = "outsiderState", allowed = true, liveFor = "" });
+        // Used once, the code is gone.
+        Tech("outsider-joined", new { left = false });
         Until(() => Field<Label>(dialog, "_codeUntil").Text == "This code no longer works.");
+        Assert.Contains("Smith & Co Accountants has connected to this computer with the code you gave them.", Log);
 
         Find<RoundButton>(dialog, b => b.Text == "Make a new code").PerformClick();
         Make();
