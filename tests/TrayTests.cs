@@ -300,6 +300,13 @@ public class TrayRuleTests
         Assert.Equal("761 244 252", OutsiderAccess.Format("761244252"));
         Assert.Equal("", OutsiderAccess.ForProblem("Smith & Co Accountants"));
         Assert.NotEqual("", OutsiderAccess.ForProblem(" "));
+        Assert.NotEqual("", OutsiderAccess.ForProblem("123"));
+
+        var text = OutsideHelpMessage.Text(OutsideHelpMessage.WebBase("wss://help.example.com/ws"), "761244252", "Smith & Co", "Ada", "");
+        Assert.Contains("761 244 252", text);
+        Assert.Contains("https://help.example.com/join", text);
+        Assert.StartsWith("https://wa.me/?text=Hello%20Smith%20%26%20Co", OutsideHelpMessage.WhatsAppUrl(text));
+        Assert.Contains("&body=Hello%20Smith%20%26%20Co", OutsideHelpMessage.MailUrl(text));
     }
 
     [Fact]
