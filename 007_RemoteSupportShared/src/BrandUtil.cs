@@ -3,14 +3,12 @@ namespace RemoteSupport.Shared;
 /// Small conversions of a branding's server address.
 public static class BrandUtil
 {
-    /// The WebSocket base for a server address: http -> ws, https -> wss, host and port kept, path dropped.
-    /// A bare host name is taken as https.
+    /// The WebSocket base for a server address: the server's origin (DownloadIdentity.HttpOrigin)
+    /// with http as ws and https as wss.
     public static string WsBase(string serverUrl)
     {
-        var u = serverUrl.Trim();
-        if (!u.Contains("://")) u = "https://" + u;
-        var uri = new Uri(u);
-        var scheme = uri.Scheme is "http" or "ws" ? "ws" : "wss";
-        return scheme + "://" + uri.Authority;
+        var origin = DownloadIdentity.HttpOrigin(serverUrl);
+        if (origin.Length == 0) throw new UriFormatException("Not a server address: " + serverUrl);
+        return (origin.StartsWith("http://", StringComparison.Ordinal) ? "ws" : "wss") + origin.Substring(origin.IndexOf("://", StringComparison.Ordinal));
     }
 }
