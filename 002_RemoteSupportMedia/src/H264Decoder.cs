@@ -205,7 +205,7 @@ public sealed class H264Decoder : IDisposable
         if (hr != 0 || buf == 0) return false;
         try
         {
-            IntPtr p2 = 0;
+            nint p2 = 0;
             if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out p2) == 0 && p2 != 0)
             {
                 try

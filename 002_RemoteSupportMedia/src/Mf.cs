@@ -31,7 +31,7 @@ internal static partial class Mf
     public const int MF_E_ATTRIBUTENOTFOUND = unchecked((int)0xC00D36E6);
     public const int MF_E_NOTACCEPTING = unchecked((int)0xC00D36B5);
     public const int MF_E_NO_EVENTS_AVAILABLE = unchecked((int)0xC00D3E80);
-    public const int MF_E_UNSUPPORTED_D3D_TYPE = unchecked((int)0xC00D3EA2);
+    public const int MF_E_UNSUPPORTED_D3D_TYPE = unchecked((int)0xC00D6D76);
 
     // ----- MF constants -----
     /// <summary>MF_VERSION is ({MF_SDK_VERSION} &lt;&lt; 16) | {MF_API_VERSION}; the SDK 2.0 / API 0x0070 pairing.</summary>

@@ -36,7 +36,7 @@ public static partial class Mp4Reader
             ScreenRecorder.Check(SetCurrentMediaType(reader, FirstVideo, offered), "asking for 32-bit frames");
             ScreenRecorder.Check(GetCurrentMediaType(reader, FirstVideo, out actual), "reading the frame format");
 
-            var (w, h) = Mf.GetPair(actual, Mf.MF_MT_FRAME_SIZE);
+            var (w, h) = Mf.GetPair(actual, ref Mf.MF_MT_FRAME_SIZE);
             int stride = Mf.GetUINT32(actual, Mf.MF_MT_DEFAULT_STRIDE, out uint unsigned) >= 0 ? (int)unsigned : (int)(w * 4);
 
             int frames = 0;
