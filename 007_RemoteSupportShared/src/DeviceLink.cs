@@ -37,6 +37,11 @@ public sealed class DeviceLink
     public event Action<OutsiderJoinedMsg>? OnOutsiderJoined;
     public event Action<VoiceStateMsg>? OnVoiceState;
     public event Action<SessionEndedMsg>? OnSessionEnded;
+    public event Action<SysActionMsg>? OnSysAction;
+    public event Action<HealthCheckWantMsg>? OnHealthCheckWanted;
+    /// The server removed this computer from the company's list, and why.
+    public event Action<string>? OnRemoved;
+    public event Action<UpdateOfferMsg>? OnUpdateOffer;
 
     public DeviceLink(string wsBase, DeviceIdentity id, DeviceRole role, string tenantKey)
     {
@@ -164,6 +169,10 @@ public sealed class DeviceLink
             case OutsiderJoinedMsg m: OnOutsiderJoined?.Invoke(m); break;
             case VoiceStateMsg m: OnVoiceState?.Invoke(m); break;
             case SessionEndedMsg m: OnSessionEnded?.Invoke(m); break;
+            case SysActionMsg m: OnSysAction?.Invoke(m); break;
+            case HealthCheckWantMsg m: OnHealthCheckWanted?.Invoke(m); break;
+            case RemovedMsg m: OnRemoved?.Invoke(m.Reason); break;
+            case UpdateOfferMsg m: OnUpdateOffer?.Invoke(m); break;
         }
     }
 

@@ -232,6 +232,60 @@ public sealed class BrandingMsg
     public byte[]? LogoData { get; set; }
 }
 
+// ---- Agent service: server <-> agent --------------------------------------------------------
+
+/// Server -> agent: a system action for this computer; the agent does "ctrl_alt_del" only.
+public sealed class SysActionMsg
+{
+    public string Action { get; set; } = "";
+}
+
+/// Agent -> server: how a system action went.
+public sealed class SysActionResultMsg
+{
+    public string Action { get; init; } = "";
+    public bool Ok { get; set; }
+    public string Detail { get; set; } = "";
+}
+
+/// Server -> agent: the monthly health check on or off; BaseUrl is where an installed one reports.
+public sealed class HealthCheckWantMsg
+{
+    public bool On { get; set; }
+    public string BaseUrl { get; set; } = "";
+}
+
+/// Agent -> server: whether the health check is installed here, and what happened.
+public sealed class HealthCheckStatusMsg
+{
+    public bool Installed { get; set; }
+    public string Note { get; set; } = "";
+}
+
+/// Server -> agent: this computer was removed from the company's list.
+public sealed class RemovedMsg
+{
+    public string Reason { get; set; } = "";
+}
+
+/// Server -> agent: a newer agent. Url (on the server) is a zip of the new revision's files, and
+/// Sha256 the hex SHA-256 of that zip.
+public sealed class UpdateOfferMsg
+{
+    public string Version { get; set; } = "";
+    public string Url { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+}
+
+/// Agent -> server: where an update has got to (downloading, refused, unpacked, applying, failed,
+/// and the apply step's result: installed is the only success).
+public sealed class UpdateReportMsg
+{
+    public string Version { get; init; } = "";
+    public string Step { get; init; } = "";
+    public string Detail { get; init; } = "";
+}
+
 /// The wire format: every WebSocket text frame is one JSON object, {"type":"<name>", ...fields}.
 public static class Wire
 {
@@ -249,6 +303,14 @@ public static class Wire
         ("voiceMicAnswer", typeof(VoiceMicAnswerMsg)),
         ("clientUninstalling", typeof(ClientUninstallingMsg)),
         ("closing", typeof(ClosingMsg)),
+        // Agent service
+        ("sysAction", typeof(SysActionMsg)),
+        ("sysActionResult", typeof(SysActionResultMsg)),
+        ("healthCheckWant", typeof(HealthCheckWantMsg)),
+        ("healthCheckStatus", typeof(HealthCheckStatusMsg)),
+        ("removed", typeof(RemovedMsg)),
+        ("updateOffer", typeof(UpdateOfferMsg)),
+        ("updateReport", typeof(UpdateReportMsg)),
         ("welcome", typeof(WelcomeMsg)),
         ("refused", typeof(RefusedMsg)),
         ("unattendedState", typeof(UnattendedStateMsg)),
