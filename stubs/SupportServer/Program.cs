@@ -187,6 +187,9 @@ control.MapPost("/{id}/send", async (string id, HttpRequest req) =>
     return msg is null ? Results.Text("Not a wire message (no known \"type\")", statusCode: 400) : await Deliver(d, msg);
 });
 
+// The agent service's jobs (AgentRoutes.cs).
+AgentRoutes.Map(app, control, hub, dataDir);
+
 _ = Task.Run(async () =>
 {
     using var tick = new PeriodicTimer(TimeSpan.FromSeconds(5));
