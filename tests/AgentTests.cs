@@ -177,7 +177,7 @@ public class AgentTests : IDisposable
         var link = new DeviceLink("ws://" + new Uri(_server.Origin).Authority, id, DeviceRole.Agent, NorthwindKey);
         UpdateOfferMsg? offer = null;
         Task taken = Task.CompletedTask;
-        link.OnUpdateOffer += o => { offer = o; taken = runner.Offer(o); };
+        link.OnUpdateOffer += o => { taken = runner.Offer(o); offer = o; };
         using var cts = new CancellationTokenSource();
         _ = link.RunAsync(cts.Token);
         TrayTests.Until(() => link.Connected);
