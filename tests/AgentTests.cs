@@ -58,11 +58,17 @@ public class AgentTests : IDisposable
         p.BeginErrorReadLine();
 
         string idFile = Path.Combine(dir, "user", "RemoteSupport", "device.json");
-        TrayTests.Until(() => File.Exists(idFile) && Device(IdIn(idFile))?["online"]?.GetValue<bool>() == true, 30, () => Log);
-        return IdIn(idFile);
+        string id = "";
+        TrayTests.Until(() => (id = IdIn(idFile)).Length > 0 && Device(id)?["online"]?.GetValue<bool>() == true, 30, () => Log);
+        return id;
     }
 
-    private static string IdIn(string file) => (string)JsonNode.Parse(File.ReadAllText(file))!["deviceId"]!;
+    // The id the agent made for itself, "" until it has written it.
+    private static string IdIn(string file)
+    {
+        try { return (string?)JsonNode.Parse(File.ReadAllText(file))?["deviceId"] ?? ""; }
+        catch (Exception e) when (e is IOException or System.Text.Json.JsonException) { return ""; }
+    }
 
     private JsonNode? Device(string id) =>
         JsonNode.Parse(_http.GetStringAsync(_server.Origin + "/control/devices").Result)!.AsArray().FirstOrDefault(d => (string?)d!["id"] == id);
