@@ -29,6 +29,7 @@ internal sealed class UpdateApplier : IUpdateActions
     public TimeSpan HealthyWait { get; init; } = TimeSpan.FromMinutes(2);
 
     private string _install = "", _unpacked = "", _version = "", _why = "";
+    private bool _rollingBack;
 
     private string UpdateDir => UpdateSwap.UpdateDir(_install);
     private string BackupDir => Path.Combine(UpdateDir, "backup");
@@ -81,6 +82,7 @@ internal sealed class UpdateApplier : IUpdateActions
     public void SavePhase(string phase)
     {
         Log("phase " + phase);
+        _rollingBack |= phase == "rolling_back";
         File.WriteAllText(PhaseFile, phase);
     }
 
@@ -130,6 +132,7 @@ internal sealed class UpdateApplier : IUpdateActions
     private void Note(string why)
     {
         Log(why);
+        if (_rollingBack) why = "rolling back, " + why;
         _why = _why.Length == 0 ? why : _why + "; " + why;
     }
 
