@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 namespace RemoteSupport.Agent;
 
-internal sealed class AgentForm : Form
+internal sealed partial class AgentForm : Form
 {
     private const int HotKeyId = 1;
     private const uint ModifierControl = 2;
@@ -751,9 +751,9 @@ internal sealed class AgentForm : Form
             return;
         }
         try { if (!session.CanCapture) return; }
-        catch (DesktopSessionException failure)
+        catch (DesktopSessionException stopped)
         {
-            await StopAsync(SessionFailureText(failure.ReasonCode), notifyServer: true, reasonCode: failure.ReasonCode);
+            await StopAsync(SessionFailureText(stopped.ReasonCode), notifyServer: true, reasonCode: stopped.ReasonCode);
             return;
         }
 

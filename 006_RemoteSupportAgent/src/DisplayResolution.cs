@@ -22,7 +22,7 @@ internal sealed class DisplayResolution
         var original = _display.Current();
         if (original is null) return "unavailable";
         if (original.Bounds.Size == requested.Value) return "unchanged";
-        var target = _display.Supported().Where(m => m.Device == original.Device && m.Bounds.Size == requested.Value &&
+        var target = _display.Supported()?.Where(m => m.Device == original.Device && m.Bounds.Size == requested.Value &&
             m.Bits == original.Bits && m.Orientation == original.Orientation && m.Flags == original.Flags)
             .OrderBy(m => Math.Abs(m.Frequency - original.Frequency)).FirstOrDefault();
         if (target is null) return "unsupported";

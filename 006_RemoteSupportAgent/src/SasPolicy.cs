@@ -18,6 +18,8 @@ internal enum SasAvailability
     Unavailable
 }
 
+interface ISasPolicyStore : IDisposable { object? Read(); void EnableServices(); void RemoveTemporaryValue(); }
+
 internal static class SasPolicy
 {
     private static readonly object Gate = new();

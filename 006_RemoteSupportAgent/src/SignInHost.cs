@@ -48,7 +48,7 @@ internal sealed class SignInHost : IDisposable
         SignInFailure deferredFailure = null;
         var trace = new SignInTrace(_target.Id);
         SignInDestination destination = null;
-        trace.Note(SignInTraceEvent.Start);
+        trace.Note(SignInTraceEvent.Started);
         SessionSnapshot observe()
         {
             var value = WindowsSessions.Read(_target.Id, out var details);
@@ -71,7 +71,7 @@ internal sealed class SignInHost : IDisposable
                 var sessions = WindowsSessions.ReadAll();
                 destination = new SignInDestination(_target, sessions, true);
                 trace.Destinations(true, sessions, _readyCompanion(), destination.Enabled
-                    ? DestinationReason.Selected : DestinationReason.NoNoninteractiveSceneAlreadySignedIn);
+                    ? DestinationReason.Ready : DestinationReason.Disabled);
             }
             var pipeName = "RemoteSupport.SignIn." + Guid.NewGuid().ToString("N");
             stage = "helper_pipe";
@@ -104,7 +104,7 @@ internal sealed class SignInHost : IDisposable
                     transition ??= new SignInTransition(_target.Id, Environment.TickCount64, 30000);
                     var transitionResult = transition.Observe(Environment.TickCount64, true, current);
                     confirmedBeforeExit = transitionResult == SignInTransitionResult.Unlocked;
-                    if (transitionResult != SignInTransitionResult.Wait) break;
+                    if (transitionResult != SignInTransitionResult.Waiting) break;
                 }
                 await wire.SendAsync(new { type = "lease" }, _stop.Token);
                 var tick = Task.Delay(
@@ -156,12 +156,12 @@ internal sealed class SignInHost : IDisposable
                     if (type == "prepare_sign_in")
                     {
                         stage = "secure_attention";
-                        trace.Note(SignInTraceEvent.PrepareRequest);
+                        trace.Note(SignInTraceEvent.PreparationRequested);
                         preparation.Send(
                             () => Eligible(),
                             () => sas.Send(Environment.TickCount64, true, Eligible,
                             () => SignInLauncher.Sas(_target.Id, Eligible, false)));
-                        trace.Note(SignInTraceEvent.PrepareSent);
+                        trace.Note(SignInTraceEvent.PreparationSent);
                         _diagnostic("Requested Windows sign-in for the authorised locked console; waiting for the secure desktop.");
                         await wire.SendAsync(new { type = "sign_in_prepared" }, _stop.Token);
                         stage = "helper_pipe";
@@ -215,7 +215,7 @@ internal sealed class SignInHost : IDisposable
             }
             if (!_stop.IsCancellationRequested && _allowed())
             {
-                trace.Note(SignInTraceEvent.WaitHelperClose);
+                trace.Note(SignInTraceEvent.HelperExiting);
                 try { await child.Process.WaitForExitAsync(_stop.Token).WaitAsync(TimeSpan.FromSeconds(1)); }
                 catch (Exception) { }
             }
@@ -227,7 +227,7 @@ internal sealed class SignInHost : IDisposable
         catch (SasPolicyRestoreException error) { Fail("sas_policy_restore", ErrorCode(error.InnerException)); }
         catch (Exception error) when (helperReady && error is IOException)
         {
-            trace.Note(SignInTraceEvent.BenignTransportLoss);
+            trace.Note(SignInTraceEvent.HelperPipeClosed);
             transition ??= new SignInTransition(_target.Id, Environment.TickCount64, 30000);
             deferredFailure ??= new SignInFailure(SignInFailure.Normalise(stage), ErrorCode(error));
         }
@@ -241,14 +241,14 @@ internal sealed class SignInHost : IDisposable
                 // an apparent failure while this session is in supervision.
                 if (!preventHandover && Failure == null && !_stop.IsCancellationRequested && _allowed())
                 {
-                    trace.Note(SignInTraceEvent.TransitionConfirmation);
+                    trace.Note(SignInTraceEvent.Confirming);
                     _unlocked = transition != null
                         ? await transition.ConfirmAsync(_allowed, observe, _stop.Token, confirmedBeforeExit: confirmedBeforeExit,
-                            observeDestination: destination?.Enabled == true ? observeDestination : null)
+                            destination: destination?.Enabled == true ? observeDestination : null)
                         : DesktopHandover.Unlocked(_target.Id, observe());
                     if (_unlocked) DestinationSessionId = transition?.DestinationSession ?? _target.Id;
                 }
-                else trace.Note(SignInTraceEvent.TransitionSkipped);
+                else trace.Note(SignInTraceEvent.HandoverPrevented);
                 if (!_unlocked && Failure is null && deferredFailure is not null
                     && !_stop.IsCancellationRequested && _allowed())
                 {

@@ -73,7 +73,7 @@ internal static class SignInLauncher
     }
     internal static Child Start(int session, string pipeName)
     {
-        return WithToken(session, token =>
+        return WithToken<Child>(session, token =>
         {
             if (!pipeName.StartsWith("RemoteSupport.SignIn.") || pipeName.Length != 21 + Guid.Empty.ToString("N").Length || !pipeName[21..].All(Uri.IsHexDigit)) throw new InvalidDataException();
             var startup = new StartupInfo { Size = Marshal.SizeOf<StartupInfo>(), Desktop = @"winsta0\Winlogon" };
