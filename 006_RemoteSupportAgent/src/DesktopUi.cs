@@ -75,6 +75,7 @@ internal class UiButton : Button, IButtonControl
     internal UiButton(ButtonKind kind = ButtonKind.Secondary)
     {
         Kind = kind;
+        UseMnemonic = false;
         FlatStyle = FlatStyle.Flat;
         AutoSize = true;
         Padding = new Padding(12, 5, 12, 5);
