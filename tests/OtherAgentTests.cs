@@ -113,9 +113,10 @@ public class OtherAgentTests
 
         // More than 64 waiting inputs end it too.
         gate.Reset();
-        var busy = Session(clock, input: _ => gate.Wait(5000));
+        var entered = 0;
+        var busy = Session(clock, input: _ => { Interlocked.Increment(ref entered); gate.Wait(5000); });
         busy.PostInput(Json("""{"type":"key","action":"down","code":67}"""), Failed);
-        Thread.Sleep(100);
+        SpinWait.SpinUntil(() => Volatile.Read(ref entered) == 1, 5000);
         for (var i = 0; i < 64; i++) busy.PostInput(Json("""{"type":"key","action":"down","code":67}"""), Failed);
         Assert.Equal("input_backlog", Assert.Throws<DesktopSessionException>(() => busy.PostInput(Json("""{"type":"key","action":"up","code":67}"""), Failed)).ReasonCode);
         gate.Set();

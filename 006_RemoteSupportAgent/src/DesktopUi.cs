@@ -156,7 +156,7 @@ internal sealed class AgentView : UserControl
     private readonly UiStack _pairing = new();
 
     internal readonly TextBox Server = new() { Font = new Font("Segoe UI", 10f) };
-    internal readonly TextBox Code = new() { Font = new Font("Segoe UI", 12f), CharacterCasing = CharacterCasing.Upper };
+    internal readonly TextBox Code = new() { Font = new Font("Segoe UI", 12f) };
     internal readonly Label Status = DesktopUi.Label("Your screen is not being shared.", 9.5f);
     internal readonly Label Request = DesktopUi.Label("", 10);
     internal readonly Label ServiceStatus = DesktopUi.Label("", 9);
