@@ -1,8 +1,10 @@
+extern alias agent;
+
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
-using RemoteSupport.Agent;
+using agent::RemoteSupport.Agent;
 using Xunit;
 
 namespace RemoteSupport.Tests;
