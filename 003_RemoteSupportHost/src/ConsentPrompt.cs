@@ -27,7 +27,8 @@ static class ConsentPrompt
             try
             {
                 Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
+                // Allowed only before the process has its first window: a second prompt goes on without it.
+                try { Application.SetCompatibleTextRenderingDefault(false); } catch (InvalidOperationException) { }
 using var form = new ConsentForm(brand, technicianName, timeoutSeconds, visitorCompany);
                 // The caller may stop waiting before the user has answered — the visitor cancelled,
                 // or left. The question is then withdrawn rather than left standing where the user

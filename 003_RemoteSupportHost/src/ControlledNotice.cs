@@ -18,7 +18,7 @@ public sealed class ControlledNotice : IDisposable
         SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOACTIVATE = 0x10, SWP_SHOWWINDOW = 0x40,
         WDA_EXCLUDEFROMCAPTURE = 0x11,
         DT_CENTER = 0x1, DT_VCENTER = 0x4, DT_SINGLELINE = 0x20, DT_CALCRECT = 0x400;
-    static readonly nint HWND_TOPMOST = new nint(-1);
+    static readonly nint HWND_TOPMOST = new IntPtr(-1);
 
 // The native strip, a dark orange that reads clearly over a colourful desktop.
     const uint Back = 0x0953B4, Fore = 0x00FFFFFF; // 0xBBGGRR
@@ -116,7 +116,8 @@ public sealed class ControlledNotice : IDisposable
     private void Show(string message)
     {
         _message = message;
-        using var ready = new ManualResetEventSlim();
+        // Not disposed: the thread may still set it after the wait below has given up.
+        var ready = new ManualResetEventSlim();
         _thread = new Thread(() =>
         {
             _threadId = GetCurrentThreadId();
@@ -173,7 +174,9 @@ public sealed class ControlledNotice : IDisposable
 // KEPT IN A FIELD, ROOTED FOR THE WINDOW'S LIFE. Registering a pointer only stores
         // it: after Build() returns, the delegate is unreachable apart from that pointer,
         // and a collection could reclaim it.
-        _proc = Paint;
+        // The class is registered once per process (a later RegisterClassEx fails), so its first
+        // delegate is the one kept.
+        _proc ??= Paint;
 
         nint inst = GetModuleHandle(null);
         // The class name carries the process id.

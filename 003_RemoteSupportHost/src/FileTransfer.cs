@@ -34,6 +34,7 @@ internal sealed class FileTransfer
             string baseName = Path.GetFileNameWithoutExtension(name), ext = Path.GetExtension(name);
             while (File.Exists(dest)) dest = Path.Combine(dir, $"{baseName} ({n++}){ext}");
             var fs = new FileStream(dest, FileMode.CreateNew, FileAccess.Write);
+            if (offer.Size <= 0) { fs.Dispose(); return new FileDoneMsg { FileId = offer.FileId, Ok = true, SavedPath = dest }; } // no pieces will come
             lock (_lock) _incoming[offer.FileId] = new Incoming { Stream = fs, Path = dest, Size = offer.Size };
             return null; // not ready yet; the done message comes when the last piece has arrived
         }
@@ -84,7 +85,7 @@ internal sealed class FileTransfer
             var fi = new FileInfo(path);
             if (!fi.Exists) { sendMsg(new FileDoneMsg { FileId = fileId, Ok = false, Error = "File not found" }); return; }
             sendMsg(new FileOfferMsg { FileId = fileId, Name = fi.Name, Size = fi.Length });
-            await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             var buf = new byte[64 * 1024];
             long offset = 0;
             int read;

@@ -265,6 +265,22 @@ public static class Wire
         ("voiceState", typeof(VoiceStateMsg)),
         ("sessionEnded", typeof(SessionEndedMsg)),
         ("branding", typeof(BrandingMsg)),
+        ("hostHello", typeof(HostHelloMsg)),
+        ("hostWelcome", typeof(HostWelcomeMsg)),
+        ("consentAnswer", typeof(ConsentAnswerMsg)),
+        ("consentWithdrawn", typeof(ConsentWithdrawnMsg)),
+        ("monitors", typeof(MonitorsMsg)),
+        ("captureError", typeof(CaptureErrorMsg)),
+        ("frameAck", typeof(FrameAckMsg)),
+        ("fileOffer", typeof(FileOfferMsg)),
+        ("fileDone", typeof(FileDoneMsg)),
+        ("fileFetch", typeof(FileFetchMsg)),
+        ("fileListRequest", typeof(FileListRequestMsg)),
+        ("fileList", typeof(FileListMsg)),
+        ("audioDiagnosticsRequest", typeof(AudioDiagnosticsRequestMsg)),
+        ("audioDevices", typeof(AudioDevicesMsg)),
+        ("selectionRequest", typeof(SelectionRequestMsg)),
+        ("selection", typeof(SelectionMsg)),
     };
 
     public static string NameOf(Type t) =>
@@ -289,5 +305,210 @@ public static class Wire
             || TypeOf(type.GetString()!) is not { } t)
             return null;
         return doc.RootElement.Deserialize(t, Json.Options);
+    }
+}
+
+// ---- Host <-> server: one support session's link ---------------------------------------------
+// The Host (RemoteSupport.Host.exe) opens {wsBase}/ws/host, says which session it is for and the
+// token it was handed (HostHelloMsg), and is welcomed or refused. Text frames carry these messages
+// in the same wire format; binary frames carry pictures and file pieces (Bin).
+
+/// The base of the messages the Host sends and takes.
+public abstract class Msg { }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ConsentAnswer { Allowed, Declined, TimedOut, Withdrawn }
+
+/// The Host's first message: the session it serves and the token the server gave for it.
+public sealed class HostHelloMsg : Msg
+{
+    public string SessionId { get; set; } = "";
+    public string Token { get; set; } = "";
+}
+
+/// The server took the Host; ConsentSeconds is how long the consent question stands (0: its default).
+public sealed class HostWelcomeMsg : Msg
+{
+    public int ConsentSeconds { get; set; }
+}
+
+/// What the person at the computer answered; FilesAllowed is the visitor's file box.
+public sealed class ConsentAnswerMsg : Msg
+{
+    public ConsentAnswer Answer { get; set; }
+    public bool FilesAllowed { get; set; }
+}
+
+/// The technician stopped asking: the consent question is taken away.
+public sealed class ConsentWithdrawnMsg : Msg { }
+
+public sealed class MonitorInfo
+{
+    public int Index { get; set; }
+    public bool Primary { get; set; }
+    public int X { get; set; }
+    public int Y { get; set; }
+    public int Width { get; set; }
+    public int Height { get; set; }
+}
+
+/// The screens of the computer; Capture names the capture in use.
+public sealed class MonitorsMsg : Msg
+{
+    public List<MonitorInfo> Monitors { get; set; } = new();
+    public string Capture { get; set; } = "";
+}
+
+/// The screen could not be captured, and why.
+public sealed class CaptureErrorMsg : Msg
+{
+    public string Error { get; set; } = "";
+}
+
+/// The viewer has taken in Frames picture frames, counting from the start of the session.
+public sealed class FrameAckMsg : Msg
+{
+    public long Frames { get; set; }
+}
+
+/// A file on its way, in either direction; its pieces follow as Bin.FileChunk frames.
+public sealed class FileOfferMsg : Msg
+{
+    public string FileId { get; set; } = "";
+    public string Name { get; set; } = "";
+    public long Size { get; set; }
+    /// The folder to save it in on the computer; empty for the user's Downloads.
+    public string? TargetDir { get; set; }
+}
+
+public sealed class FileDoneMsg : Msg
+{
+    public string FileId { get; set; } = "";
+    public bool Ok { get; set; }
+    public string? Error { get; set; }
+    public string? SavedPath { get; set; }
+}
+
+/// The technician wants a file from the computer; it comes back under FileId.
+public sealed class FileFetchMsg : Msg
+{
+    public string FileId { get; set; } = "";
+    public string Path { get; set; } = "";
+}
+
+/// A folder to list; empty, "\" or "/" for the drives.
+public sealed class FileListRequestMsg : Msg
+{
+    public string Path { get; set; } = "";
+}
+
+public sealed class FileEntry
+{
+    public string Name { get; set; } = "";
+    public bool IsDir { get; set; }
+    public long Size { get; set; }
+    public DateTime Modified { get; set; }
+}
+
+public sealed class FileListMsg : Msg
+{
+    public string Path { get; set; } = "";
+    public List<FileEntry> Entries { get; set; } = new();
+    public string? Error { get; set; }
+}
+
+public sealed class AudioDiagnosticsRequestMsg : Msg { }
+
+public sealed class AudioDeviceInfo
+{
+    public string Id { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Adaptor { get; set; } = "";
+    public string State { get; set; } = "";
+    public string Error { get; set; } = "";
+    public bool IsCapture { get; set; }
+    public bool IsDefaultConsole { get; set; }
+    public bool IsDefaultMultimedia { get; set; }
+    public bool IsDefaultCommunications { get; set; }
+    public bool Muted { get; set; }
+    public int VolumePercent { get; set; }
+}
+
+public sealed class AudioAppSession
+{
+    public int Pid { get; set; }
+    public string State { get; set; } = "";
+    public bool IsSystemSounds { get; set; }
+    public string Name { get; set; } = "";
+    public int VolumePercent { get; set; }
+    public bool Muted { get; set; }
+}
+
+/// The computer's sound: its audio services, endpoints and the apps playing.
+public sealed class AudioDevicesMsg : Msg
+{
+    public List<string> Services { get; set; } = new();
+    public List<AudioDeviceInfo> Devices { get; set; } = new();
+    public List<AudioAppSession> Apps { get; set; } = new();
+    public string Error { get; set; } = "";
+}
+
+public sealed class SelectionRequestMsg : Msg { }
+
+/// The files selected in the front Explorer window or on the desktop, or Why there are none.
+public sealed class SelectionMsg : Msg
+{
+    public string Where { get; set; } = "";
+    public string Folder { get; set; } = "";
+    public List<string> Paths { get; set; } = new();
+    public string Why { get; set; } = "";
+}
+
+/// The Host's binary frames: one kind byte, then little-endian fields.
+/// 1 file piece: id (length-prefixed UTF-8), offset (8 bytes), data.
+/// 2 JPEG tiles: monitor, count, then per tile x, y, w, h, length, JPEG (4 bytes each but the JPEG).
+/// 3 H.264 video: monitor, key frame (1 byte), data.
+public static class Bin
+{
+    public const byte KindFileChunk = 1, KindTiles = 2, KindVideo = 3;
+
+    public static byte[] FileChunk(string fileId, long offset, ReadOnlySpan<byte> data)
+    {
+        var id = System.Text.Encoding.UTF8.GetBytes(fileId);
+        var frame = new byte[2 + id.Length + 8 + data.Length];
+        frame[0] = KindFileChunk;
+        frame[1] = (byte)id.Length;
+        id.CopyTo(frame, 2);
+        BitConverter.GetBytes(offset).CopyTo(frame, 2 + id.Length);
+        data.CopyTo(frame.AsSpan(10 + id.Length));
+        return frame;
+    }
+
+    /// A FileChunk frame's parts, or null when the frame is not one.
+    public static (string FileId, long Offset, ReadOnlyMemory<byte> Data)? ReadFileChunk(byte[] frame)
+    {
+        if (frame.Length < 10 || frame[0] != KindFileChunk || frame.Length < 10 + frame[1]) return null;
+        var id = System.Text.Encoding.UTF8.GetString(frame, 2, frame[1]);
+        return (id, BitConverter.ToInt64(frame, 2 + frame[1]), frame.AsMemory(10 + frame[1]));
+    }
+
+    public static byte[] Tiles(int monitor, List<(int x, int y, int w, int h, byte[] jpeg)> tiles)
+    {
+        using var s = new MemoryStream();
+        using var w = new BinaryWriter(s);
+        w.Write(KindTiles); w.Write(monitor); w.Write(tiles.Count);
+        foreach (var t in tiles) { w.Write(t.x); w.Write(t.y); w.Write(t.w); w.Write(t.h); w.Write(t.jpeg.Length); w.Write(t.jpeg); }
+        w.Flush();
+        return s.ToArray();
+    }
+
+    public static byte[] Video(int monitor, bool keyFrame, byte[] data)
+    {
+        var frame = new byte[6 + data.Length];
+        frame[0] = KindVideo;
+        BitConverter.GetBytes(monitor).CopyTo(frame, 1);
+        frame[5] = (byte)(keyFrame ? 1 : 0);
+        data.CopyTo(frame, 6);
+        return frame;
     }
 }

@@ -73,6 +73,7 @@ app.Map("/ws/device", async (HttpContext ctx) =>
 // ---- Control API: the technician's side ------------------------------------------------------
 
 var control = app.MapGroup("/control/devices");
+var hosts = HostRoutes.Map(app, hub);
 
 control.MapGet("", () => hub.All().Select(d => new
 {
@@ -116,6 +117,7 @@ control.MapPost("/{id}/session/start", (string id, HttpRequest req) => With(id, 
     d.SessionId = m.SessionId;
     d.Technician = m.TechnicianName;
     d.Call = null;
+    hosts.Expect(d, m);
     return Deliver(d, m);
 }));
 
@@ -157,12 +159,13 @@ control.MapPost("/{id}/voice", (string id, HttpRequest req) => With(id, req, (De
     return Deliver(d, m);
 }));
 
-control.MapPost("/{id}/session/end", (string id, HttpRequest req) => With(id, req, (Device d, SessionEndedMsg m) =>
+control.MapPost("/{id}/session/end", (string id, HttpRequest req) => With(id, req, async (Device d, SessionEndedMsg m) =>
 {
     m.SessionId = Or(m.SessionId, d.SessionId);
     d.SessionId = "";
     d.VoiceCall = false;
-    return Deliver(d, m);
+    await hosts.EndAsync(m.SessionId);
+    return await Deliver(d, m);
 }));
 
 // The company's branding as it is now in the data folder (another company's with {"slug": ...}).
