@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using RemoteSupport.Media;
 using RemoteSupport.Shared;
 
 namespace RemoteSupport.Host;
@@ -129,9 +130,10 @@ internal sealed class Session
         }
     }
 
-    /// <summary>The screen's frames until the session ends: JPEG tiles of what changed, each frame
-    /// sent only while the pacer's window has room. A capture that cannot start is reported and
-    /// the session goes on without pictures.</summary>
+    /// <summary>The screen's frames until the session ends, each sent only while the pacer's window
+    /// has room: H.264 while the capture gives GPU frames and an encoder takes them (its bitrate
+    /// held to the pacer's cap), JPEG tiles of what changed otherwise. A capture that cannot start
+    /// is reported and the session goes on without pictures.</summary>
     private void Frames(CancellationToken ct)
     {
         IScreenSource source;
@@ -141,23 +143,60 @@ internal sealed class Session
             ReportCapture($"the screen cannot be captured ({e.GetType().Name}: {e.Message})");
             return;
         }
+        H264Encoder? encoder = null;
         using (source)
         {
             Send(new MonitorsMsg { Monitors = source.Monitors, Capture = source.Name });
             int monitor = (source.Monitors.FirstOrDefault(m => m.Primary) ?? source.Monitors[0]).Index;
+            var gpu = source as DxgiCapture;
+            nint encoderDevice = 0;
             string reported = "";
             bool whole = true;
             while (!ct.IsCancellationRequested)
             {
                 double now = _clock.Elapsed.TotalMilliseconds;
                 if (!_pacer.MaySend(now)) { ct.WaitHandle.WaitOne(5); continue; }
-                var tiles = source.CaptureTiles(monitor, JpegQuality, whole);
-                byte[]? frame = tiles.Count > 0 ? Bin.Tiles(monitor, tiles) : null;
+                byte[]? frame = null;
+                if (gpu is not null && gpu.TryAcquireGpuFrame(monitor, whole, out var texture))
+                {
+                    try
+                    {
+                        // A rebuilt output comes with a new device: the encoder is made again on it.
+                        if (encoder is null || encoderDevice != texture.Device)
+                        {
+                            encoder?.Dispose();
+                            encoder = null;
+                            encoder = new H264Encoder(texture.Device, texture.Width, texture.Height, Fps, JpegQuality);
+                            encoderDevice = texture.Device;
+                            whole = true;
+                        }
+                        int cap = _pacer.BitrateCap(now, encoder.Bitrate);
+                        encoder.TrySetBitrate(cap > 0 ? cap : encoder.Bitrate);
+                        var packets = encoder.Encode(texture.Texture, whole);
+                        if (packets.Count > 0)
+                            frame = Bin.Video(monitor, packets.Any(p => p.KeyFrame), packets.SelectMany(p => p.Data).ToArray());
+                    }
+                    catch (Exception e)
+                    {
+                        HostTrace.Write($"capture: no H.264 here ({e.GetType().Name}: {e.Message}); JPEG tiles instead");
+                        encoder?.Dispose();
+                        encoder = null;
+                        gpu = null;
+                        whole = true;
+                    }
+                }
+                else if (gpu is not null && gpu.LastError.Length > 0) { gpu = null; whole = true; }
+                if (gpu is null)
+                {
+                    var tiles = source.CaptureTiles(monitor, JpegQuality, whole);
+                    if (tiles.Count > 0) frame = Bin.Tiles(monitor, tiles);
+                }
                 if (frame is not null && _link.SendBin(frame)) { _pacer.OnSent(frame.Length, now); whole = false; }
                 if (source.LastError.Length > 0 && source.LastError != reported) ReportCapture(source.LastError);
                 reported = source.LastError;
                 ct.WaitHandle.WaitOne(FrameMs);
             }
+            encoder?.Dispose();
         }
     }
 
