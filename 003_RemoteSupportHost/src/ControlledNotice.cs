@@ -120,9 +120,12 @@ public sealed class ControlledNotice : IDisposable
         var ready = new ManualResetEventSlim();
         _thread = new Thread(() =>
         {
-            _threadId = GetCurrentThreadId();
-            SetThreadDpiAwarenessContext(-4); // PER_MONITOR_AWARE_V2
-            try { Build(); }
+            try
+            {
+                _threadId = GetCurrentThreadId();
+                SetThreadDpiAwarenessContext(-4); // PER_MONITOR_AWARE_V2 (Windows 10 1607 and later)
+                Build();
+            }
             catch (Exception ex)
             {
                 // A viewer who sees nothing needs to know why.

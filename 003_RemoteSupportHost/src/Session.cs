@@ -67,7 +67,8 @@ internal sealed class Session
 
     private int Finish(Task receiving, ControlledNotice? notice)
     {
-        notice?.Hide();
+        try { notice?.Hide(); }
+        catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { HostTrace.Write("notice: " + e.Message); }
         _end.Cancel();
         _link.Close();
         receiving.Wait(3000);
