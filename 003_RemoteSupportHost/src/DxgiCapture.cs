@@ -393,6 +393,7 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
             };
             if (Dxgi.CreateTexture2D(device, ref d, 0, out o.Staging) != 0 || o.Staging == 0)
             {
+                device = context = 0; // the output's Dispose releases them
                 o.Dispose();
                 throw new NotSupportedException("a readback texture could not be created");
             }
