@@ -18,7 +18,7 @@ using System.Drawing;
 using System.Xml;
 using System.IO;
 
-using ServiceStack.ServiceClient.Web;
+using ServiceStack;
 using RemoteSupport.RDPProxy;
 using RemoteSupport.Common;
 using RemoteSupport.Common.DTO;

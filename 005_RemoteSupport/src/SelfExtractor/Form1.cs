@@ -36,6 +36,14 @@ namespace SelfExtractor
 
         #endregion
 
+#if BUILDSFX
+        [STAThread]
+        private static void Main()
+        {
+            Application.Run(new Form1());
+        }
+#endif
+
         #region "Event handlers"
 
         /// <summary>

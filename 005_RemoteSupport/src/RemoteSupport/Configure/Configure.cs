@@ -316,8 +316,8 @@ namespace RemoteSupport.Configure
 				UnprotectPassword(_userSettings.Get(ProxyCertificatePassword))
 				);
 
-			string publicDir = Path.Combine(Solutiondir, "build\\public\\");
-			string privateDir = Path.Combine(Solutiondir, "build\\private\\");
+			string publicDir = Path.Combine(Solutiondir, "build/public/");
+			string privateDir = Path.Combine(Solutiondir, "build/private/");
 			Directory.CreateDirectory(publicDir);
 			Directory.CreateDirectory(privateDir);
 			CleanDirectory(publicDir);
@@ -325,9 +325,9 @@ namespace RemoteSupport.Configure
 			CreateSFX("Server", Path.Combine(publicDir, "RemoteSupportServer.exe"));
 			CreateSFX("Client", Path.Combine(privateDir, "RemoteSupportClient.exe"));
 
-			foreach (string fileMask in new[] { "Global.asax", "*.config", "bin\\*.dll" })
+			foreach (string fileMask in new[] { "Global.asax", "*.config", "bin/*.dll" })
 			{
-				var dir = Path.GetDirectoryName(Path.Combine(Path.Combine(Solutiondir, "Proxy\\"), fileMask));
+				var dir = Path.GetDirectoryName(Path.Combine(Path.Combine(Solutiondir, "Proxy/"), fileMask));
 				var newdir = Path.GetDirectoryName(Path.Combine(publicDir, fileMask));
 				var mask = Path.GetFileName(Path.Combine(publicDir, fileMask));
 				if (dir != null && newdir != null)

@@ -84,7 +84,7 @@ namespace RemoteSupport.Configure
             parameters.CompilerOptions += " /define:BUILDSFX";
             // The icon path here and the SelfExtractor.cs path below are relative, so both are
             // resolved against the current working directory.
-            parameters.CompilerOptions += " /win32icon:Resources\\icon.ico";
+            parameters.CompilerOptions += " /win32icon:Resources/icon.ico";
 
             // Add application files
             parameters.ReferencedAssemblies.Add("System.dll");
