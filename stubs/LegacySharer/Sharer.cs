@@ -4,7 +4,8 @@
  * registers a session with the proxy with its invitation ticket, prints the session ID, and
  * answers the tunnelled connection with a tiny line protocol in place of RDP: to the viewer's
  * "HELLO <name> <password>" it answers "DESKTOP <width> <height>" and a welcome, to each
- * "INPUT <text>" it answers "ECHO <text>". It prints what comes in, the clipboard text too.
+ * "INPUT <text>" it answers "ECHO <text>"; "INPUT bye" ends the connection from its side, as a
+ * customer who stops sharing. It prints what comes in, the clipboard text too.
  * It runs until it is stopped.
  */
 using System;
@@ -55,6 +56,8 @@ namespace RemoteSupport.Server
                         reply = "ECHO " + line.Substring(6) + "\n";
                     if (reply != null)
                         proxy.Post(new SharerSend { ServerKey = key, SessionID = id, Data = Encoding.UTF8.GetBytes(reply) });
+                    if (line == "INPUT bye")
+                        proxy.Post(new SharerSend { ServerKey = key, SessionID = id });
                 }
             }
         }
