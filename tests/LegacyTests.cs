@@ -21,6 +21,7 @@ namespace RemoteSupport.Tests;
 public class LegacyTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rs-legacy-" + Guid.NewGuid().ToString("N"))).FullName;
+    private readonly string? _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
     public LegacyTests()
     {
@@ -28,7 +29,11 @@ public class LegacyTests : IDisposable
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_dir, "home"));
     }
 
-    public void Dispose() { try { Directory.Delete(_dir, true); } catch { } }
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+        try { Directory.Delete(_dir, true); } catch { }
+    }
 
     private static T Field<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.GetValue(o)!;
