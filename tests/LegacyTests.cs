@@ -223,24 +223,55 @@ public class LegacyTests : IDisposable
             var sharer = new JsvServiceClient(uri);
             var session = sharer.Post(new RemoteSupport.ProxyServer.RegisterSession { ServerKey = "server-key", Ticket = "<E/>" }).SessionID;
 
-            // as Client's load handler connects, with the settings Configure wrote for it
-            var settings = new UserSettings(Path.Combine(_dir, "Client/bin/Release/RemoteSupport.Client.config"));
-            ConnectResponse Connect(AesEncryptor aes, JsvServiceClient client, string password)
+            // The viewer itself, with the settings Configure wrote for it beside it: a wrong password.
+            var viewerConfig = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RemoteSupport.Client.config");
+            File.Copy(Path.Combine(_dir, "Client/bin/Release/RemoteSupport.Client.config"), viewerConfig, true);
+            // KeyboardHook's stand-in goes where Mono looks for it: beside the (shadow-copied) viewer
+            var beside = Path.Combine(Path.GetDirectoryName(typeof(legacy::RemoteSupport.Client.Client).Assembly.Location)!, "remotesupport-winstub.dll");
+            if (!File.Exists(beside))
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "remotesupport-winstub.dll"), beside);
+            string? caption = null, message = null;
+            var ticks = 0;
+            using (var client = new legacy::RemoteSupport.Client.Client())
+            using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
             {
-                RSAEncryptor.InitializeFromXmlString(settings.Get("ProxyPublicKey"));
-                return client.Post(new Connect
+                timer.Tick += (_, _) =>
                 {
-                    ConnectArguments1 = RSAEncryptor.Encrypt(aes.Key, aes.IV),
-                    ConnectArguments2 = aes.Encrypt(new ConnectArguments2 { ConnectToSession = session, Password = password }),
-                });
+                    if (++ticks == 150)
+                        Application.Exit();   // 30 s: the viewer went elsewhere
+                    var open = Application.OpenForms.Cast<Form>().LastOrDefault();
+                    if (open is PromptSessionID prompt && Field<TextBox>(prompt, "tbSessionID").Text.Length == 0)
+                    {
+                        Field<TextBox>(prompt, "tbSessionID").Text = session.Replace('-', ' ');
+                        Field<TextBox>(prompt, "tbPassword").Text = "tech-PW";
+                        prompt.GetType().GetMethod("OnBtnOKClick", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(prompt, new object?[] { null, EventArgs.Empty });
+                    }
+                    else if (open is not null && open.GetType().Name == "MessageBoxForm")
+                    {
+                        caption = open.Text;
+                        message = (string?)open.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(open);
+                        open.DialogResult = DialogResult.Cancel;
+                    }
+                };
+                timer.Start();
+                Application.Run(client);
             }
+            File.Delete(viewerConfig);
+            Assert.Equal("Remote Desktop Client", caption);
+            Assert.Equal($"Error opening session with ID {session}: Wrong password", message);
+
+            // and the proxy lets the right one in, as Client's load handler connects
+            var settings = new UserSettings(Path.Combine(_dir, "Client/bin/Release/RemoteSupport.Client.config"));
             using var aes = new AesEncryptor();
             var viewer = new JsvServiceClient(settings.Get("ProxyURI")) { Timeout = TimeSpan.FromSeconds(30) };
-            var refused = Assert.Throws<WebServiceException>(() => Connect(aes, viewer, "tech-PW"));
-            Assert.Equal(401, refused.StatusCode);
             Assert.Throws<WebServiceException>(() => viewer.Post(new RetrieveTicket()));
-
-            Assert.Equal(session, aes.Decrypt<ConnectResult>(Connect(aes, viewer, "tech-pw").ConnectResult).SessionID);
+            RSAEncryptor.InitializeFromXmlString(settings.Get("ProxyPublicKey"));
+            var connected = viewer.Post(new Connect
+            {
+                ConnectArguments1 = RSAEncryptor.Encrypt(aes.Key, aes.IV),
+                ConnectArguments2 = aes.Encrypt(new ConnectArguments2 { ConnectToSession = session, Password = "tech-pw" }),
+            });
+            Assert.Equal(session, aes.Decrypt<ConnectResult>(connected.ConnectResult).SessionID);
             Assert.Equal("<E/>", aes.Decrypt<RetrieveTicketResult>(viewer.Post(new RetrieveTicket()).RetrieveTicketResult).Ticket);
         }
         finally
