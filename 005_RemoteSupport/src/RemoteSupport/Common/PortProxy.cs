@@ -16,6 +16,7 @@ namespace RemoteSupport.RDPProxy
         private readonly JsvServiceClient _proxy;
         private TcpClient _client;
         private volatile bool _closed;
+        private int _closing;
 
         public PortProxy(JsvServiceClient proxy)
         {
@@ -67,7 +68,8 @@ namespace RemoteSupport.RDPProxy
 
         public void Close()
         {
-            if (_closed)
+            // both relay threads and the viewer's teardown may get here: the first one closes
+            if (Interlocked.Exchange(ref _closing, 1) == 1)
                 return;
             _closed = true;
             try
