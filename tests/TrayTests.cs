@@ -278,6 +278,8 @@ public class TrayTests : IDisposable
         Menu("Exit").PerformClick();
         Until(() => Sent().Contains("\"type\":\"closing\""));
         Assert.False(Field<NotifyIcon>(_form, "_tray").Visible);
+        // Exit ends with Application.Exit: let it run within this test, not in the next one's window.
+        Until(() => Field<CancellationTokenSource>(_form, "_cts").IsCancellationRequested);
     }
 }
 
