@@ -141,7 +141,9 @@ public static class Launcher
     {
         if (!ClientPayload.Present) return; // running straight out of a build folder
         var bin = Path.Combine(BrandDir(slug), "bin");
-        ClientPayload.ExtractTo(bin, new[] { "RemoteSupport.Host.exe" });
+        // The Host with its config and the libraries it loads.
+        ClientPayload.ExtractWhere(bin, rel => rel.StartsWith("RemoteSupport.Host.exe", StringComparison.OrdinalIgnoreCase)
+            || rel.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
         HostSpawner.Directory = bin;       // call home from the screen that has this company on it
     }
 
