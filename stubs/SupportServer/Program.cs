@@ -187,6 +187,9 @@ control.MapPost("/{id}/send", async (string id, HttpRequest req) =>
     return msg is null ? Results.Text("Not a wire message (no known \"type\")", statusCode: 400) : await Deliver(d, msg);
 });
 
+// Setting a computer up and taking it off (SetupRoutes.cs).
+SetupRoutes.Map(app, hub, CompanyDir, CompanyOfTenant, int.TryParse(builder.Configuration["free-devices"], out var free) ? free : 3);
+
 _ = Task.Run(async () =>
 {
     using var tick = new PeriodicTimer(TimeSpan.FromSeconds(5));
