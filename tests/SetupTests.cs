@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using RemoteSupport.Client;
 using RemoteSupport.Shared;
 using RemoteSupport.UI;
@@ -171,5 +172,91 @@ public class SetupTests : IDisposable
         Until(() => Sent().Contains("\"type\":\"clientUninstalling\""), 30);
         Until(() => Field<CancellationTokenSource>(form, "_cts").IsCancellationRequested);
         Field<NotifyIcon>(form, "_tray").Dispose();
+    }
+
+    /// The tray app as installed (the build with its branding beside it), started under Mono as a user
+    /// of its own; its device id once it has one.
+    private (Process tray, string id) StartTray(string slug, string folder, params string[] args)
+    {
+        var bin = Path.Combine(StandInServer.Root, "001_RemoteSupportClient", "bin", "Debug");
+        Directory.CreateDirectory(Path.Combine(folder, "branding"));
+        foreach (var f in Directory.GetFiles(bin).Where(f => !f.EndsWith(".pdb"))) File.Copy(f, Path.Combine(folder, Path.GetFileName(f)), true);
+        File.WriteAllText(Path.Combine(folder, "branding", "brand.json"), _http.GetStringAsync(_server.Origin + "/download/" + slug + "/brand.json").Result);
+        var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "RemoteSupport.Client.exe") + "\" " + string.Join(" ", args)) { UseShellExecute = false };
+        psi.EnvironmentVariables["USER"] = "setup-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(folder, "user");
+        var tray = Process.Start(psi)!;
+        _started.Add(tray);
+        var idFile = Path.Combine(folder, "user", "RemoteSupport", "device.json");
+        Until(() => File.Exists(idFile) && new FileInfo(idFile).Length > 0, 60);
+        return (tray, JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(idFile), Json.Options)!.DeviceId);
+    }
+
+    private JsonElement? Device(string id) =>
+        JsonDocument.Parse(_http.GetStringAsync(_server.Origin + "/control/devices").Result).RootElement
+            .EnumerateArray().Where(d => d.GetProperty("id").GetString() == id).Select(d => (JsonElement?)d).FirstOrDefault();
+
+    /// The copy that a process started with --after it, found by its command line.
+    private Process? StartedAfter(Process old) =>
+        Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(n => n.All(char.IsDigit))
+            .Where(n => { try { return File.ReadAllText("/proc/" + n + "/cmdline").Replace('\0', ' ').Contains("--tray --after " + old.Id); } catch { return false; } })
+            .Select(n => { try { return Process.GetProcessById(int.Parse(n)); } catch { return null; } }).FirstOrDefault(p => p is not null);
+
+    [Fact]
+    public void PushedBrandingRestartsTheTrayAppWithTheNewCompany()
+    {
+        // A second paid company on the server, whose branding is pushed to a copy of the first.
+        var fabrikam = Directory.CreateDirectory(Path.Combine(_server.DataDir, "fabrikam-" + Guid.NewGuid().ToString("N").Substring(0, 6))).FullName;
+        var brand = JsonNode.Parse(File.ReadAllText(Path.Combine(_server.DataDir, "northwind-help", "brand.json")))!;
+        brand["companyName"] = "Fabrikam";
+        brand["tenantKey"] = "fb-" + Guid.NewGuid().ToString("N");
+        File.WriteAllText(Path.Combine(fabrikam, "brand.json"), brand.ToJsonString());
+
+        var folder = Path.Combine(_dir, "installed");
+        var (tray, id) = StartTray("northwind-help", folder, "--tray");
+        Until(() => Device(id) is { } d && d.GetProperty("online").GetBoolean(), 60);
+        var pushed = _http.PostAsync(_server.Origin + "/control/devices/" + id + "/branding", new StringContent(
+            JsonSerializer.Serialize(new { slug = Path.GetFileName(fabrikam) }), Encoding.UTF8, "application/json")).Result;
+        var hash = JsonDocument.Parse(pushed.Content.ReadAsStringAsync().Result).RootElement.GetProperty("hash").GetString();
+
+        Process? again = null;
+        Until(() => (again ??= StartedAfter(tray)) is not null, 60);
+        _started.Add(again!);
+        Assert.True(tray.WaitForExit(30000));
+        Until(() => Device(id) is { } d && d.GetProperty("online").GetBoolean() && d.GetProperty("company").GetString() == Path.GetFileName(fabrikam), 60);
+        Assert.Equal(hash, Device(id)!.Value.GetProperty("brandHash").GetString());
+    }
+
+    [Fact]
+    public void ANewerExeOnDiskRestartsTheTrayApp()
+    {
+        var folder = Path.Combine(_dir, "updated");
+        var (tray, id) = StartTray("northwind-help", folder, "--tray");
+        Until(() => Device(id) is { } d && d.GetProperty("online").GetBoolean(), 60);
+
+        // What an update leaves: a newer build in place of the exe; here the same one with a newer file version.
+        var exe = Path.Combine(folder, "RemoteSupport.Client.exe");
+        var bytes = File.ReadAllBytes(exe);
+        var version = Encoding.Unicode.GetBytes("1.0.0.0");
+        var at = IndexOf(bytes, version, IndexOf(bytes, Encoding.Unicode.GetBytes("FileVersion"), 0, last: true), last: false);
+        Encoding.Unicode.GetBytes("1.0.0.9").CopyTo(bytes, at);
+        File.Delete(exe);
+        File.WriteAllBytes(exe, bytes);
+
+        // The tray app looks once a minute.
+        Process? again = null;
+        Until(() => (again ??= StartedAfter(tray)) is not null, 100);
+        _started.Add(again!);
+        Assert.True(tray.WaitForExit(30000));
+    }
+
+    private static int IndexOf(byte[] data, byte[] what, int from, bool last)
+    {
+        var found = -1;
+        for (var i = from; i <= data.Length - what.Length; i++)
+        {
+            if (!what.Where((b, k) => data[i + k] != b).Any()) { found = i; if (!last) break; }
+        }
+        return found;
     }
 }
