@@ -30,7 +30,8 @@ internal static class FreeSetup
     }
 
     /// <summary>The identity the freshly installed agent service writes, once it is there; null when it
-    /// has not turned up in time.</summary>
+    /// has not turned up in time. Its caller may block the window thread on it (UninstallFromWindows), so
+    /// it does not go back there.</summary>
     public static async Task<DeviceIdentity?> WaitForIdentityAsync(TimeSpan timeout)
     {
         DateTime until = DateTime.UtcNow + timeout;
@@ -42,7 +43,7 @@ internal static class FreeSetup
                 return id;
             }
 
-            await Task.Delay(500);
+            await Task.Delay(500).ConfigureAwait(false);
         }
     }
 

@@ -15,13 +15,14 @@ public static class ClientUninstall
     }
 
     /// Tells the server this device is being uninstalled; throws when the server did not take it.
+    /// Its caller may block the window thread on it (UninstallFromWindows), so it does not go back there.
     public static async Task TellServerAsync(string serverUrl, string tenantKey, DeviceIdentity who, TimeSpan timeout)
     {
         using HttpClient http = new() { Timeout = timeout };
         string body = JsonSerializer.Serialize(new { tenantKey, deviceId = who.DeviceId }, Json.Options);
         using HttpResponseMessage answer = await http.PostAsync(
             DownloadIdentity.HttpOrigin(serverUrl) + "/api/device/uninstalling",
-            new StringContent(body, Encoding.UTF8, "application/json"));
+            new StringContent(body, Encoding.UTF8, "application/json")).ConfigureAwait(false);
         answer.EnsureSuccessStatusCode();
     }
 }
