@@ -192,6 +192,8 @@ control.MapPost("/{id}/send", async (string id, HttpRequest req) =>
 
 // The agent service's jobs (AgentRoutes.cs).
 AgentRoutes.Map(app, control, hub, dataDir);
+// Setting a computer up and taking it off (SetupRoutes.cs).
+SetupRoutes.Map(app, hub, CompanyDir, CompanyOfTenant, int.TryParse(builder.Configuration["free-devices"], out var free) ? free : 3);
 
 _ = Task.Run(async () =>
 {
