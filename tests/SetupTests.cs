@@ -259,4 +259,25 @@ public class SetupTests : IDisposable
         }
         return found;
     }
+
+    [Fact]
+    public void TheExeUnpacksWhatItCarriesAndStagesAnInstall()
+    {
+        var app = Directory.CreateDirectory(Path.Combine(_dir, "download")).FullName;
+        File.WriteAllText(Path.Combine(app, "RemoteSupport_northwind-help.exe:Zone.Identifier"),
+            $"[ZoneTransfer]\r\nZoneId=3\r\nHostUrl={_server.Origin}/download/northwind-help/RemoteSupport_northwind-help.exe\r\n");
+        var unpacked = Path.Combine(_dir, "unpacked");
+        Assert.Equal(0, StandInServer.RunClient(app, "RemoteSupport_northwind-help.exe", "--unpack", unpacked));
+        foreach (var f in new[] { "RemoteSupport.Host.exe", "RemoteSupport.Agent.exe", "RemoteSupport.Agent.exe.config", "RemoteSupport.Shared.dll", "Uninstall-Client.ps1" })
+            Assert.True(File.Exists(Path.Combine(unpacked, f)), f);
+        Assert.False(File.Exists(Path.Combine(unpacked, "RemoteSupport.Client.exe")));
+
+        var staged = Path.Combine(_dir, "Northwind Help", "Remote Support");
+        Assert.Equal(0, StandInServer.RunClient(app, "RemoteSupport_northwind-help.exe", "--stage-install", staged));
+        Assert.Equal(Directory.GetFiles(unpacked).Select(Path.GetFileName).Append("RemoteSupport.Client.exe").OrderBy(f => f),
+            Directory.GetFiles(staged).Select(Path.GetFileName).OrderBy(f => f));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(app, "RemoteSupport_northwind-help.exe")), File.ReadAllBytes(Path.Combine(staged, "RemoteSupport.Client.exe")));
+        Assert.Equal("Northwind Help", Branding.LoadFrom(staged)!.CompanyName);
+        Assert.True(Branding.LoadFrom(staged + "-setup")!.HasLogo);
+    }
 }
