@@ -23,7 +23,9 @@ static class Program
                 + string.Join(" ", args));
             return 2;
         }
-        return new Session(a, Branding.Load()).Run();
+        // Exit, not return: under Mono a return can wait up to a minute on an idle pool thread.
+        Environment.Exit(new Session(a, Branding.Load()).Run());
+        return 0;
     }
 }
 
