@@ -11,7 +11,8 @@ public static class RunningCopy
 {
     private static TcpListener? _held;
 
-    /// The user's port, in the dynamic range, the same for every copy that user starts.
+    /// The user's port, the same for every copy that user starts; below the ports that Windows and Linux
+    /// hand out to outgoing connections, so that none of those holds it by chance.
     internal static int Port
     {
         get
@@ -19,7 +20,7 @@ public static class RunningCopy
             uint h = 2166136261;
             foreach (char c in "RemoteSupport.Client/" + Environment.UserDomainName + "/" + Environment.UserName)
                 h = (h ^ c) * 16777619;
-            return 49152 + (int)(h % 16000);
+            return 20000 + (int)(h % 12000);
         }
     }
 
