@@ -283,4 +283,5 @@ public class LegacyTests : IDisposable
 }
 
 [CollectionDefinition("Legacy", DisableParallelization = true)]
+[WindowThread]
 public class LegacyCollection { }

@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using Xunit;
+using Xunit.Sdk;
 
 namespace RemoteSupport.Tests;
 
@@ -86,4 +88,23 @@ public sealed class StandInServer : IDisposable
 
 /// Windows and the server are one each per machine: the tests that use them run one at a time.
 [CollectionDefinition("Windows", DisableParallelization = true)]
+[WindowThread]
 public class WindowsCollection : ICollectionFixture<StandInServer> { }
+
+/// Mono hands every window's async continuations to the thread that made the first window in the
+/// process, while xunit runs each test on whichever pool thread is free: each test takes that role
+/// first, so that its continuations run where it waits for them, as on the program's one window thread.
+public sealed class WindowThreadAttribute : BeforeAfterTestAttribute
+{
+    public override void Before(MethodInfo methodUnderTest)
+    {
+        var invokeOn = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+        if (invokeOn is null) return;
+        System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
+        var context = SynchronizationContext.Current;
+        var control = new Control();
+        control.CreateControl();
+        invokeOn.SetValue(null, control);
+        SynchronizationContext.SetSynchronizationContext(context);
+    }
+}
