@@ -100,9 +100,7 @@ public class ClientTests : IDisposable
     [Fact]
     public void IdentifySwitchTellsWhoseCopyItIsAndFetchesItsBranding()
     {
-        var app = Directory.CreateDirectory(Path.Combine(_dir, "download")).FullName;
-        File.WriteAllText(Path.Combine(app, "RemoteSupport_northwind-help.exe:Zone.Identifier"),
-            $"[ZoneTransfer]\r\nZoneId=3\r\nHostUrl={_server.Origin}/download/northwind-help/RemoteSupport_northwind-help.exe\r\n");
+        var app = _server.NorthwindDownload(_dir);
         var json = Path.Combine(_dir, "id.json");
 
         Assert.Equal(0, StandInServer.RunClient(app, "RemoteSupport_northwind-help.exe", "--identify", json));

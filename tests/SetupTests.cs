@@ -263,9 +263,7 @@ public class SetupTests : IDisposable
     [Fact]
     public void TheExeUnpacksWhatItCarriesAndStagesAnInstall()
     {
-        var app = Directory.CreateDirectory(Path.Combine(_dir, "download")).FullName;
-        File.WriteAllText(Path.Combine(app, "RemoteSupport_northwind-help.exe:Zone.Identifier"),
-            $"[ZoneTransfer]\r\nZoneId=3\r\nHostUrl={_server.Origin}/download/northwind-help/RemoteSupport_northwind-help.exe\r\n");
+        var app = _server.NorthwindDownload(_dir);
         var unpacked = Path.Combine(_dir, "unpacked");
         Assert.Equal(0, StandInServer.RunClient(app, "RemoteSupport_northwind-help.exe", "--unpack", unpacked));
         foreach (var f in new[] { "RemoteSupport.Host.exe", "RemoteSupport.Agent.exe", "RemoteSupport.Agent.exe.config", "RemoteSupport.Shared.dll", "Uninstall-Client.ps1" })

@@ -68,6 +68,16 @@ public sealed class StandInServer : IDisposable
         return dir?.FullName ?? throw new DirectoryNotFoundException("RemoteSupport.sln");
     }
 
+    /// A "download" folder under the given one, where a copy of northwind-help's download from this server
+    /// is to go, with the download address Windows keeps beside it; the folder.
+    public string NorthwindDownload(string under)
+    {
+        var app = Directory.CreateDirectory(Path.Combine(under, "download")).FullName;
+        File.WriteAllText(Path.Combine(app, "RemoteSupport_northwind-help.exe:Zone.Identifier"),
+            $"[ZoneTransfer]\r\nZoneId=3\r\nHostUrl={Origin}/download/northwind-help/RemoteSupport_northwind-help.exe\r\n");
+        return app;
+    }
+
     /// Runs the built client under Mono as a downloaded copy of the given file name, in its own
     /// folder and with its own user data, and returns its exit code.
     public static int RunClient(string folder, string fileName, params string[] args)
