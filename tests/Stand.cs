@@ -106,11 +106,16 @@ public class WindowsCollection : ICollectionFixture<StandInServer> { }
 /// first, so that its continuations run where it waits for them, as on the program's one window thread.
 public sealed class WindowThreadAttribute : BeforeAfterTestAttribute
 {
-    public override void Before(MethodInfo methodUnderTest)
+    public override void Before(MethodInfo methodUnderTest) => Take();
+
+    /// Takes the role for this thread, unless it has it; a test class that opens windows in its
+    /// constructor, before Before runs, calls it first.
+    public static void Take()
     {
         var invokeOn = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
         if (invokeOn is null) return;
         System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WindowsFormsSynchronizationContext).TypeHandle);
+        if (invokeOn.GetValue(null) is Control { InvokeRequired: false }) return;
         var context = SynchronizationContext.Current;
         var control = new Control();
         control.CreateControl();

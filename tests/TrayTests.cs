@@ -23,6 +23,7 @@ public class TrayTests : IDisposable
     public TrayTests(StandInServer server)
     {
         _server = server;
+        WindowThreadAttribute.Take();
         File.Delete(Path.Combine(DeviceIdentity.UserDir, "device.json"));   // a computer of its own for each test
         _form = Open(NorthwindKey);
         _id = DeviceIdentity.LoadOrCreate().DeviceId;
