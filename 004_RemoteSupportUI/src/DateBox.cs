@@ -170,7 +170,7 @@ public partial class DateBox : Control
             AutoSize = false,
             Size = calendar.Size,
         };
-        var drop = ThemedMenus.Themed(new ToolStripDropDown { Padding = new Padding(4), AutoClose = true }, _t);
+        var drop = ThemedMenus.Themed(new CalendarDrop { Padding = new Padding(4), AutoClose = true }, _t);
         drop.Items.Add(hosted);
 
         // Assigning Value raises ValueChanged only if the day differs; focus then comes back to
@@ -178,7 +178,7 @@ public partial class DateBox : Control
         calendar.Picked += picked =>
         {
             Value = picked;
-            drop.Close();
+            drop.ClosePicked(hosted);
             Focus();
         };
         // Runs however the popup closes, by a pick or by clicking away. Disposal is queued so the
@@ -195,6 +195,21 @@ public partial class DateBox : Control
         drop.Show(this, new Point(0, Height + 2));
         // Gives the calendar the focus so arrow keys, Enter and Page keys go to it.
         calendar.Focus();
+    }
+
+    /// <summary>
+    /// Closes on a pick as a click on one of its items does. Mono's message loop sends the keys
+    /// and mouse-downs to the drop-down it opened with until an item click, Escape or a click away
+    /// lets go of it; a plain Close() does not, and the next click then reaches the disposed
+    /// drop-down.
+    /// </summary>
+    private sealed class CalendarDrop : ToolStripDropDown
+    {
+        public void ClosePicked(ToolStripItem item)
+        {
+            OnItemClicked(new ToolStripItemClickedEventArgs(item));
+            Close(ToolStripDropDownCloseReason.ItemClicked);
+        }
     }
 }
 
