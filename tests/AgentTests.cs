@@ -46,6 +46,7 @@ public class AgentTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "branding", "brand.json"), _http.GetStringAsync(_server.Origin + "/download/northwind-help/brand.json").Result);
         File.WriteAllBytes(Path.Combine(dir, "branding", "logo.png"), _http.GetByteArrayAsync(_server.Origin + "/logo/northwind-help").Result);
         prepare?.Invoke(dir);
+        File.Delete(SetupTests.AgentIdentity);   // a computer of its own for each agent
 
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "RemoteSupport.Agent.exe") + "\"")
             { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -57,9 +58,8 @@ public class AgentTests : IDisposable
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
 
-        string idFile = Path.Combine(dir, "user", "RemoteSupport", "device.json");
         string id = "";
-        TrayTests.Until(() => (id = IdIn(idFile)).Length > 0 && Device(id)?["online"]?.GetValue<bool>() == true, 30, () => Log);
+        TrayTests.Until(() => (id = IdIn(SetupTests.AgentIdentity)).Length > 0 && Device(id)?["online"]?.GetValue<bool>() == true, 30, () => Log);
         return id;
     }
 

@@ -24,7 +24,7 @@ public class SetupTests : IDisposable
     private readonly List<Process> _started = new();
 
     // Where the agent service keeps its identity, which the free plan's steps wait for.
-    private static readonly string AgentIdentity = Path.Combine(
+    internal static readonly string AgentIdentity = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport", "device.json");
 
     public SetupTests(StandInServer server)

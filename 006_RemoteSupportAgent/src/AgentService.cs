@@ -24,7 +24,7 @@ public sealed class AgentService : BackgroundService
         _log = log;
         _brand = Branding.Load();
         _wsBase = ToWs(_brand.ServerUrl);
-        _id = DeviceIdentity.LoadOrCreate();
+        _id = DeviceIdentity.LoadOrCreate(machine: true);
     }
 
     private static string ToWs(string url)

@@ -1,10 +1,9 @@
-using System.Security.Principal;
 using System.Text.Json;
 
 namespace RemoteSupport.Shared;
 
 /// Which device this is to the server: an id made once and kept in device.json. The user's copy
-/// keeps it in %LOCALAPPDATA%\RemoteSupport, the agent service (LocalSystem) in %ProgramData%\RemoteSupport.
+/// keeps it in %LOCALAPPDATA%\RemoteSupport, the agent service in %ProgramData%\RemoteSupport.
 public sealed class DeviceIdentity
 {
     public string DeviceId { get; set; } = "";
@@ -13,13 +12,13 @@ public sealed class DeviceIdentity
     public static string UserDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RemoteSupport");
 
-    private static string Dir => RunsAsSystem()
-        ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport")
-        : UserDir;
-
-    public static DeviceIdentity LoadOrCreate()
+    /// The agent service's id (<paramref name="machine"/>) is the computer's, however the agent was started.
+    public static DeviceIdentity LoadOrCreate(bool machine = false)
     {
-        var file = Path.Combine(Dir, "device.json");
+        var dir = machine
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport")
+            : UserDir;
+        var file = Path.Combine(dir, "device.json");
         try
         {
             if (File.Exists(file)
@@ -29,15 +28,8 @@ public sealed class DeviceIdentity
         catch (JsonException) { }
 
         var made = new DeviceIdentity { DeviceId = Guid.NewGuid().ToString("N") };
-        Directory.CreateDirectory(Dir);
+        Directory.CreateDirectory(dir);
         File.WriteAllText(file, JsonSerializer.Serialize(made, Json.Options));
         return made;
-    }
-
-    private static bool RunsAsSystem()
-    {
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
-        using var me = WindowsIdentity.GetCurrent();
-        return me.IsSystem;
     }
 }
