@@ -3,7 +3,8 @@
 // session this server started (its session id and the token handed to the tray app or agent),
 // and the technician's side of the session under /control/devices/{id}/host: the consent
 // answer, the frames (acknowledged as a viewer would, and counted), files both ways, a folder
-// listing, audio diagnostics, the Explorer selection; ending the session ends the Host's link.
+// listing, audio diagnostics, the Explorer selection; ending the session ends the Host's link, and a
+// Host that ends its link unasked (declined, timed out, withdrawn, dropped) ends its session.
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
@@ -28,7 +29,7 @@ public sealed class HostSession
     public readonly Dictionary<string, MemoryStream> Incoming = new();
 }
 
-public sealed class HostRoutes(ILogger log, int consentSeconds)
+public sealed class HostRoutes(ILogger log, int consentSeconds, DeviceHub hub)
 {
     private readonly Dictionary<string, HostSession> _sessions = new();
     private readonly object _gate = new();
@@ -36,7 +37,7 @@ public sealed class HostRoutes(ILogger log, int consentSeconds)
     /// The Host WebSocket and the control routes; the returned object is told of sessions started and ended.
     public static HostRoutes Map(WebApplication app, DeviceHub hub)
     {
-        var hosts = new HostRoutes(app.Logger, int.TryParse(app.Configuration["consentSeconds"], out var s) ? s : 0);
+        var hosts = new HostRoutes(app.Logger, int.TryParse(app.Configuration["consentSeconds"], out var s) ? s : 0, hub);
         app.Map("/ws/host", async (HttpContext ctx) =>
         {
             if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
@@ -151,8 +152,16 @@ public sealed class HostRoutes(ILogger log, int consentSeconds)
         catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
         finally
         {
-            lock (_gate) { h.Socket = null; h.Connected = false; }
+            bool unasked;
+            lock (_gate) { h.Socket = null; h.Connected = false; unasked = !h.Ended; h.Ended = true; }
             log.LogInformation("Host for session {Session} disconnected", h.SessionId);
+            // Not ended by the technician: the session ends for the device as …/session/end ends it.
+            if (unasked && hub.Find(h.DeviceId) is { } d && d.SessionId == h.SessionId)
+            {
+                d.SessionId = "";
+                d.VoiceCall = false;
+                await hub.SendAsync(d, new SessionEndedMsg { SessionId = h.SessionId });
+            }
         }
     }
 
