@@ -46,7 +46,7 @@ public class AgentTests : IDisposable
         File.WriteAllText(Path.Combine(dir, "branding", "brand.json"), _http.GetStringAsync(_server.Origin + "/download/northwind-help/brand.json").Result);
         File.WriteAllBytes(Path.Combine(dir, "branding", "logo.png"), _http.GetByteArrayAsync(_server.Origin + "/logo/northwind-help").Result);
         prepare?.Invoke(dir);
-        File.Delete(SetupTests.AgentIdentity);   // a computer of its own for each agent
+        File.Delete(DeviceIdentity.MachineFile);   // a computer of its own for each agent
 
         var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "RemoteSupport.Agent.exe") + "\"")
             { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -59,7 +59,7 @@ public class AgentTests : IDisposable
         p.BeginErrorReadLine();
 
         string id = "";
-        TrayTests.Until(() => (id = IdIn(SetupTests.AgentIdentity)).Length > 0 && Device(id)?["online"]?.GetValue<bool>() == true, 30, () => Log);
+        TrayTests.Until(() => (id = IdIn(DeviceIdentity.MachineFile)).Length > 0 && Device(id)?["online"]?.GetValue<bool>() == true, 30, () => Log);
         return id;
     }
 

@@ -23,10 +23,6 @@ public class SetupTests : IDisposable
     private readonly List<ClientWebSocket> _agents = new();
     private readonly List<Process> _started = new();
 
-    // Where the agent service keeps its identity, which the free plan's steps wait for.
-    internal static readonly string AgentIdentity = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport", "device.json");
-
     public SetupTests(StandInServer server)
     {
         _server = server;
@@ -38,7 +34,7 @@ public class SetupTests : IDisposable
         foreach (var a in _agents) a.Abort();
         foreach (var p in _started) { try { if (!p.HasExited) p.Kill(); } catch { } }
         foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
-        File.Delete(AgentIdentity);
+        File.Delete(DeviceIdentity.MachineFile);
         try { Directory.Delete(_dir, true); } catch { }
     }
 
@@ -109,14 +105,14 @@ public class SetupTests : IDisposable
         Func<Task<int>> install = () =>
         {
             var id = Agent(ContosoKey, machine);
-            Directory.CreateDirectory(Path.GetDirectoryName(AgentIdentity)!);
-            File.WriteAllText(AgentIdentity, JsonSerializer.Serialize(new DeviceIdentity { DeviceId = id }, Json.Options));
+            Directory.CreateDirectory(Path.GetDirectoryName(DeviceIdentity.MachineFile)!);
+            File.WriteAllText(DeviceIdentity.MachineFile, JsonSerializer.Serialize(new DeviceIdentity { DeviceId = id }, Json.Options));
             return Task.FromResult(0);
         };
 
         using (var form = AddForm(install))
             Assert.StartsWith("Done. " + Environment.MachineName + " is ready: connect to it from your console, and whoever is here is asked", Add(form, "", ""));
-        var first = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(AgentIdentity), Json.Options)!;
+        var first = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(DeviceIdentity.MachineFile), Json.Options)!;
         Assert.Equal("attended only", Free().Single(c => c.GetProperty("id").GetString() == first.DeviceId).GetProperty("reached").GetString());
 
         // Uninstalled, the computer leaves the list; installed again it has a new identity.
@@ -126,7 +122,7 @@ public class SetupTests : IDisposable
 
         using (var form = AddForm(install, installed: true))
             Assert.StartsWith("Done. " + Environment.MachineName + " was on your list before, so confirm it is the same computer first", Add(form, "correct horse", "correct horse"));
-        var again = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(AgentIdentity), Json.Options)!;
+        var again = JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(DeviceIdentity.MachineFile), Json.Options)!;
         var listed = Free().Single(c => c.GetProperty("id").GetString() == again.DeviceId);
         Assert.Equal(("password", true), (listed.GetProperty("reached").GetString(), listed.GetProperty("awaitingConfirm").GetBoolean()));
     }

@@ -12,10 +12,6 @@ namespace RemoteSupport.Client;
 /// </summary>
 internal static class FreeSetup
 {
-    /// <summary>The identity the agent service (LocalSystem) keeps, as <see cref="DeviceIdentity"/> writes it.</summary>
-    private static string AgentIdentityFile => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport", "device.json");
-
     /// <summary>
     /// Asks the company's server whether its plan lets this computer be added. Null means go ahead,
     /// anything else is the sentence to show. This computer's agent identity, when it already has one,
@@ -94,8 +90,8 @@ internal static class FreeSetup
     {
         try
         {
-            return File.Exists(AgentIdentityFile)
-                   && JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(AgentIdentityFile), Json.Options)
+            return File.Exists(DeviceIdentity.MachineFile)
+                   && JsonSerializer.Deserialize<DeviceIdentity>(File.ReadAllText(DeviceIdentity.MachineFile), Json.Options)
                        is { DeviceId.Length: > 0 } id
                 ? id
                 : null;

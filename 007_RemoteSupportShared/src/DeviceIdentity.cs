@@ -12,13 +12,14 @@ public sealed class DeviceIdentity
     public static string UserDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RemoteSupport");
 
-    /// The agent service's id (<paramref name="machine"/>) is the computer's, however the agent was started.
+    /// Where the agent service keeps the computer's id, however the agent was started.
+    public static string MachineFile =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport", "device.json");
+
+    /// The agent service's id (<paramref name="machine"/>) is the one in <see cref="MachineFile"/>.
     public static DeviceIdentity LoadOrCreate(bool machine = false)
     {
-        var dir = machine
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RemoteSupport")
-            : UserDir;
-        var file = Path.Combine(dir, "device.json");
+        var file = machine ? MachineFile : Path.Combine(UserDir, "device.json");
         try
         {
             if (File.Exists(file)
@@ -28,7 +29,7 @@ public sealed class DeviceIdentity
         catch (JsonException) { }
 
         var made = new DeviceIdentity { DeviceId = Guid.NewGuid().ToString("N") };
-        Directory.CreateDirectory(dir);
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, JsonSerializer.Serialize(made, Json.Options));
         return made;
     }
