@@ -77,8 +77,8 @@ public class LegacyTests : IDisposable
         using (var sha = SHA512.Create())
             Assert.Equal(Convert.ToBase64String(sha.ComputeHash(Encoding.Default.GetBytes("client-pw"))), proxy.Get("ClientPassword"));
         Assert.Equal("/srv/proxy.pfx", proxy.Get("ServiceCertificatePath"));
-        using (var aes = new AesEncryptor(new byte[32], new byte[16]))
-            Assert.Equal("pfx-pw", aes.Decrypt(Convert.FromBase64String(proxy.Get("ServiceCertificatePassword"))));
+        // The certificate's password is protected for this computer, not by a key anyone can read.
+        Assert.Equal("pfx-pw", Configure.Configure.UnprotectPassword(proxy.Get("ServiceCertificatePassword")));
     }
 
     [Fact]

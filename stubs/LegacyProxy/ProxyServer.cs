@@ -7,10 +7,11 @@
  * It reads RemoteSupport.ProxyServer.config as Configure writes it (in Proxy/, beside its bin
  * folder, or --config PATH): ClientPassword (SHA512 of the technicians' password), ServerKey (the
  * sharers' key) and the certificate whose private key unwraps the viewer's AES key (a PFX file by
- * ServiceCertificatePath with its encrypted password, or by ServiceCertificateName from the
- * user's or the machine's personal store). Sharers register a session under the server key and get
- * its ID; a viewer connects to a session by ID with the password, gets the invitation ticket, and
- * its tunnel bytes and clipboard text are relayed to the sharer, the sharer's bytes back to it.
+ * ServiceCertificatePath with its password, protected for this computer (DPAPI, machine scope),
+ * or by ServiceCertificateName from the user's or the machine's personal store). Sharers register a
+ * session under the server key and get its ID; a viewer connects to a session by ID with the
+ * password, gets the invitation ticket, and its tunnel bytes and clipboard text are relayed to the
+ * sharer, the sharer's bytes back to it.
  * A viewer is known by its session cookie (ss-id).
  *
  *     mono RemoteSupport.ProxyServer.exe [--urls http://127.0.0.1:5185/] [--config PATH]
@@ -104,8 +105,8 @@ namespace RemoteSupport.ProxyServer
                 string password = "";
                 string protectedPassword = _config.Get("ServiceCertificatePassword");
                 if (protectedPassword.Length > 0)
-                    using (var encryptor = new AesEncryptor(new byte[32], new byte[16]))
-                        password = encryptor.Decrypt(Convert.FromBase64String(protectedPassword));
+                    password = Encoding.Default.GetString(ProtectedData.Unprotect(
+                        Convert.FromBase64String(protectedPassword), null, DataProtectionScope.LocalMachine));
                 certificate = new X509Certificate2(path, password, X509KeyStorageFlags.Exportable);
             }
             else

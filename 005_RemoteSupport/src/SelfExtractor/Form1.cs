@@ -73,7 +73,7 @@ namespace SelfExtractor
                         throw new Exception("Resource with name '" + resource + "' could not be found.");
                     // Example: the resource setup.exe.gz is written to the temporary folder as
                     // setup.exe, because the name is taken without its last extension.
-                    using (Stream uncompressedStream = new GZipStream(compressedStream, CompressionMode.Decompress, true))
+                    using (Stream uncompressedStream = new GZipStream(compressedStream, CompressionMode.Decompress))
                     {
                         // Write to temporary file
                         var tempFilename = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(resource));

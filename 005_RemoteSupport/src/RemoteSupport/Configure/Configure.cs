@@ -189,15 +189,10 @@ namespace RemoteSupport.Configure
 
 				if (locateByPath)
 				{
-					//AES secret key resides here for the case if somebody hacked to proxy
+					//the password is protected for this computer, as Configure keeps its own
 					settings.Set("ServiceCertificateName", "");
 					settings.Set("ServiceCertificatePath", certificatePath);
-					var iv = new byte[16];
-					var key = new byte[32];
-					using (var encryptor = new AesEncryptor(key, iv))
-					{
-						settings.Set("ServiceCertificatePassword", Convert.ToBase64String(encryptor.Encrypt(certificatePassword)));
-					}
+					settings.Set("ServiceCertificatePassword", ProtectPassword(certificatePassword));
 				}
 				else
 				{
@@ -213,7 +208,7 @@ namespace RemoteSupport.Configure
 		/// </summary>
 		/// <param name="password">plain text password</param>
 		/// <returns>Base64 string representation of encrypted data</returns>
-		private string ProtectPassword(string password)
+		private static string ProtectPassword(string password)
 		{
 			if (string.IsNullOrEmpty(password))
 				return "";
@@ -381,10 +376,12 @@ namespace RemoteSupport.Configure
 						bool passwordIncorrect;
 						do
 						{
-							var promptPassword = new PromptPassword();
-							if (promptPassword.ShowDialog() != DialogResult.OK)
-								return;
-							_certificatePassword = promptPassword.Password;
+							using (var promptPassword = new PromptPassword())
+							{
+								if (promptPassword.ShowDialog() != DialogResult.OK)
+									return;
+								_certificatePassword = promptPassword.Password;
+							}
 							try
 							{
 								cert = new X509Certificates.X509Certificate2(openFileDialog.FileName, _certificatePassword);
@@ -392,7 +389,7 @@ namespace RemoteSupport.Configure
 							}
 							catch (CryptographicException ex)
 							{
-								if (ex.Message.ToLower().Contains("password"))
+								if (ex.HResult == unchecked((int)0x80070056) || ex.Message.ToLower().Contains("password")) // ERROR_INVALID_PASSWORD
 								{
 									_certificatePassword = "";
 									passwordIncorrect = true;

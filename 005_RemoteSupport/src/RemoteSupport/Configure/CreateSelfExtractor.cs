@@ -94,11 +94,13 @@ namespace RemoteSupport.Configure
             parameters.EmbeddedResources.AddRange(_filenames.ToArray());
 
             // Compile
-            CompilerResults results = provider.CompileAssemblyFromFile(
-                parameters, new[] {"SelfExtractor.cs"});
-            // Errors also holds warnings, so a warning alone also shows the dialog; the method
-            // then returns normally, and the dialog is the only report.
-            if (results.Errors.Count > 0)
+            CompilerResults results;
+            using (provider)
+                results = provider.CompileAssemblyFromFile(
+                    parameters, new[] {"SelfExtractor.cs"});
+            // Errors also holds warnings, which alone do not stop the build; a real error shows
+            // the dialog, and the method then returns normally, so the dialog is the only report.
+            if (results.Errors.HasErrors)
             {
                 var error = "Errors building " + results.PathToAssembly;
                 foreach (CompilerError compilerError in results.Errors)
