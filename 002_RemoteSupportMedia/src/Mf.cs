@@ -185,10 +185,8 @@ internal static partial class Mf
     public struct MFT_OUTPUT_DATA_BUFFER
     {
         public uint StreamID;
-        uint _pad0; // keeps the sample pointer 8-byte aligned, as on x64
-        public nint Sample;
+        public nint Sample;     // sequential layout aligns the pointers for 32- and 64-bit alike
         public uint Status;
-        uint _pad1;
         public nint Events;
     }
 

@@ -64,6 +64,7 @@ public static partial class Mp4Reader
             Mf.ReleaseAndClear(ref offered);
             Mf.ReleaseAndClear(ref actual);
             Mf.ReleaseAndClear(ref reader);
+            Mf.MFShutdown();
         }
     }
 

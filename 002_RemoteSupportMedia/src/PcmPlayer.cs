@@ -83,6 +83,7 @@ public class PcmPlayer : IDisposable
         lock (_lock)
         {
             if (_run) return true;
+            if (_hwo != nint.Zero) Stop();          // a playback that failed is closed before it is opened again
             var fmt = new WaveFormatEx
             {
                 wFormatTag = 1,                 // PCM

@@ -37,6 +37,7 @@ public sealed partial class ScreenRecorder : IDisposable
         if (width < 16 || height < 16) throw new ArgumentException($"a {width}x{height} recording is too small");
         Check(Mf.MFStartup(0x20070, 0), "starting Media Foundation");   // MF_VERSION
         nint attrs = 0, writer = 0, outType = 0, inType = 0;
+        bool made = false;
         try
         {
             Check(MFCreateAttributes(out attrs, 1), "creating the writer's attributes");
@@ -56,6 +57,7 @@ public sealed partial class ScreenRecorder : IDisposable
             Check(BeginWriting(writer), "starting to write");
             var recorder = new ScreenRecorder(writer, stream, width, height);
             writer = 0;                                     // the recorder owns it now
+            made = true;                                    // and its Finish shuts Media Foundation down
             return recorder;
         }
         finally
@@ -64,6 +66,7 @@ public sealed partial class ScreenRecorder : IDisposable
             Mf.ReleaseAndClear(ref outType);
             Mf.ReleaseAndClear(ref inType);
             if (writer != 0) Mf.Release(writer);
+            if (!made) Mf.MFShutdown();
         }
     }
 
@@ -105,7 +108,7 @@ public sealed partial class ScreenRecorder : IDisposable
         if (_finished) return;
         _finished = true;
         try { Check(FinalizeWriter(_writer), "finishing the file"); }
-        finally { Mf.ReleaseAndClear(ref _writer); }
+        finally { Mf.ReleaseAndClear(ref _writer); Mf.MFShutdown(); }
     }
 
     public void Dispose()
