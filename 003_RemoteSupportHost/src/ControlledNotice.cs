@@ -65,6 +65,7 @@ public sealed class ControlledNotice : IDisposable
     [DllImport("user32.dll")] static extern bool EnumDisplayMonitors(nint hdc, nint clip, MonitorEnum cb, nint data);
     delegate bool MonitorEnum(nint h, nint hdc, ref RECT r, nint d);
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern ushort RegisterClassEx(ref WNDCLASSEX wc);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern bool UnregisterClass(string cls, nint inst);
     [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern nint CreateWindowEx(int ex, string cls, string name, int style, int x, int y, int w, int h,
         nint parent, nint menu, nint inst, nint param);
@@ -177,8 +178,8 @@ public sealed class ControlledNotice : IDisposable
 // KEPT IN A FIELD, ROOTED FOR THE WINDOW'S LIFE. Registering a pointer only stores
         // it: after Build() returns, the delegate is unreachable apart from that pointer,
         // and a collection could reclaim it.
-        // The class is registered once per process (a later RegisterClassEx fails), so its first
-        // delegate is the one kept.
+        // The class goes with its windows (DestroyAll), so each Build registers it again with the
+        // delegate of the notice that shows it.
         _proc ??= Paint;
 
         nint inst = GetModuleHandle(null);
@@ -250,6 +251,7 @@ bars.Add(bar);
         List<nint> hs;
         lock (_lock) { hs = _windows.ToList(); _windows.Clear(); }
         foreach (var h in hs) DestroyWindow(h);
+        UnregisterClass("RsNotice" + Environment.ProcessId, GetModuleHandle(null));
         _px.Clear(); // keyed by window handle, so stale ones can never be looked up again
         if (_font != 0) { DeleteObject(_font); _font = 0; }
     }

@@ -57,7 +57,7 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
         }
         long t1 = Stopwatch.GetTimestamp();
         long bytes = 0;
-        EncoderParameters ep = JpegEncoder(jpegQuality);
+        using EncoderParameters ep = JpegEncoder(jpegQuality);
         ImageCodecInfo codec = JpegCodec();
         for (int r = 0; r < output.Rows; r++)
         {
