@@ -109,6 +109,11 @@ public class UiTests
         Press(slider, Keys.End);
         Press(slider, Keys.Up);
         Assert.Equal(100, slider.Value);
+
+        // The bar the example's slider drives stays within a lowered maximum.
+        var progress = new RoundProgress(T) { Value = 80 };
+        progress.Maximum = 50;
+        Assert.Equal(50, progress.Value);
     }
 
     [Fact]

@@ -34,7 +34,7 @@ public class NumberBox : InputBox
 
     public decimal Value
     {
-        get => int.TryParse(Box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)
+        get => decimal.TryParse(Box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out decimal n)
             ? Math.Clamp(n, Minimum, Maximum) : Minimum;
         set => Box.Text = ((int)Math.Clamp(value, Minimum, Maximum)).ToString(CultureInfo.InvariantCulture);
     }

@@ -21,7 +21,7 @@ public class RoundProgress : Control
     /// <summary>
     /// Maximum is kept at least 1, so the division in OnPaint never divides by zero.
     /// </summary>
-    public int Maximum { get => _max; set { _max = Math.Max(1, value); Invalidate(); } }
+    public int Maximum { get => _max; set { _max = Math.Max(1, value); _value = Math.Min(_value, _max); Invalidate(); } }
     public int Value { get => _value; set { _value = Math.Clamp(value, 0, _max); Invalidate(); } }
 
     protected override void OnPaint(PaintEventArgs e)

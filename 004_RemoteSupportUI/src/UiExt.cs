@@ -25,8 +25,9 @@ public static class UiExt
         lv.DrawColumnHeader += (s, e) =>
         {
             using var hb = new SolidBrush(t.SurfaceAlt);
+            using var hf = new Font("Segoe UI", 9f, FontStyle.Bold);
             e.Graphics.FillRectangle(hb, e.Bounds);
-            TextRenderer.DrawText(e.Graphics, e.Header?.Text ?? "", new Font("Segoe UI", 9f, FontStyle.Bold),
+            TextRenderer.DrawText(e.Graphics, e.Header?.Text ?? "", hf,
                 Rectangle.Inflate(e.Bounds, -8, 0), t.SurfaceAltText,
                 TextFormatFlags.VerticalCenter | Align(e.Header));
         };
