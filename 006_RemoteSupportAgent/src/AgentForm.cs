@@ -911,7 +911,8 @@ internal sealed partial class AgentForm : Form
     {
         if (_unattended && reasonCode == "desktop_unavailable")
         {
-            var session = WindowsSessions.Read(Process.GetCurrentProcess().SessionId);
+            using var current = Process.GetCurrentProcess();
+            var session = WindowsSessions.Read(current.SessionId);
             if (session is not null && session.State == 0 && session.HasUser && session.Locked == true) reasonCode = "desktop_locked";
         }
         _uacAvailable = false;

@@ -31,7 +31,7 @@ internal sealed class DisplayResolution
         if (_display.HasConnectedMonitor()) return "unchanged";
         if (!_display.Apply(target)) return "failed";
         _original = original; _applied = target;
-        if (_display.Current() != target) { TryRestore(); return "failed"; }
+        if (_display.Current() is var actual && actual != target) { _applied = actual; TryRestore(); return "failed"; }
         if (!_active() || !allowed()) { TryRestore(); return "unavailable"; }
         return "applied";
     }
