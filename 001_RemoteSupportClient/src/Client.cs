@@ -338,6 +338,8 @@ namespace RemoteSupport.Client
 
             // end the accept operation
             TcpClient client = listener.EndAcceptTcpClient(ar);
+            // only this one connection is served, so the port is no longer listened on
+            listener.Stop();
 
             // create and start proxy implementation
             _portProxy = new PortProxy(_proxy);

@@ -41,6 +41,7 @@ internal static class HostSpawner
         Process? p;
         lock (_lock) { _bySession.TryGetValue(sessionId, out p); _bySession.Remove(sessionId); }
         try { if (p != null && !p.HasExited) p.Kill(true); } catch { }
+        p?.Dispose();
     }
 
     /// <summary>Whether any session still has a running host.</summary>

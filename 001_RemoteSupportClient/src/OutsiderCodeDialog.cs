@@ -226,6 +226,7 @@ public sealed class OutsiderCodeDialog : WinForms.Form
         _for.Box.TextChanged += (_, _) => _askHint.Text = "";
         _tick.Tick += (_, _) => DrawUntil();
         FormClosed += (_, _) => _tick.Dispose();
+        Disposed += (_, _) => codeFont.Dispose();
         Shown += (_, _) =>
         {
             try { if (_ask.Visible) { _for.Box.Focus(); } } catch { /* best effort */ }

@@ -23,6 +23,7 @@ namespace RemoteSupport.Client
         private TextBox tbSessionID;
         private Label label2;
         private TextBox tbPassword;
+        private int _typedLength;
 
         public PromptSessionID()
         {
@@ -59,8 +60,8 @@ namespace RemoteSupport.Client
             int pos = tbSessionID.SelectionStart;
             string text = tbSessionID.Text;
 
-            // automatically put space in teh position
-            if (text.Length == 4 || text.Length == 9)
+            // automatically put space in teh position, when typing rather than erasing
+            if ((text.Length == 4 || text.Length == 9) && text.Length > _typedLength)
             {
                 // Typing the fourth character turns "1A2B" into "1A2B " and moves the caret past
                 // the space. Setting Text fires this handler again, and at length 5 nothing more
@@ -81,6 +82,7 @@ namespace RemoteSupport.Client
                     text = text.Insert(9, " ");
             }
 
+            _typedLength = text.Length;
             tbSessionID.Text = text;
             tbSessionID.SelectionStart = pos;
 

@@ -148,7 +148,7 @@ public sealed class RequestDialog : Form
             ClientSize = new Size(ClientSize.Width, ClientSize.Height + shotRow.Height);
         }
 
-        // -- Order matters for docking: items added first claim space first.
+        // -- Order matters for docking: items added last claim space first.
         // Body area stacks top to bottom, then the hint line above the buttons. --
         card.Controls.Add(_details);
         card.Controls.Add(Prompt("Tell us more (optional)"));
@@ -161,8 +161,8 @@ public sealed class RequestDialog : Form
         card.Controls.Add(new System.Windows.Forms.Label { Text = "Request support", Dock = DockStyle.Top,
             Height = TextRenderer.MeasureText("Ag", t.H2).Height + 12, Font = t.H2, ForeColor = t.Ink, BackColor = Color.Transparent });
         if (shotRow != null) card.Controls.Add(shotRow);
-        card.Controls.Add(buttons);
         card.Controls.Add(_hint);
+        card.Controls.Add(buttons);
 
         ok.Click += (_, _) => Submit();
         AcceptButton = ok;
@@ -225,6 +225,7 @@ public sealed class RequestDialog : Form
     protected override void Dispose(bool disposing)
     {
         if (disposing && _shot != null && _shot != _given) _shot.Dispose();
+        if (disposing) _noteBold.Dispose();
         base.Dispose(disposing);
     }
 
