@@ -389,7 +389,7 @@ namespace RemoteSupport.Configure
 							}
 							catch (CryptographicException ex)
 							{
-								if (ex.HResult == unchecked((int)0x80070056) || ex.Message.ToLower().Contains("password")) // ERROR_INVALID_PASSWORD
+								if (ex.Message.ToLower().Contains("password"))
 								{
 									_certificatePassword = "";
 									passwordIncorrect = true;
