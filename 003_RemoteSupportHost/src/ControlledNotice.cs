@@ -31,6 +31,8 @@ public sealed class ControlledNotice : IDisposable
     nint _font;
     readonly Dictionary<nint, int> _px = new();
     WndProc? _proc; // GC: must stay rooted for as long as native code can call it
+    // The window class's name carries the process id.
+    static readonly string ClassName = "RsNotice" + Environment.ProcessId;
 
     /// <summary>One strip per connected screen, not one strip placed on one screen.</summary>
     public IReadOnlyList<Rectangle> Bars { get; private set; } = Array.Empty<Rectangle>();
@@ -183,8 +185,7 @@ public sealed class ControlledNotice : IDisposable
         _proc ??= Paint;
 
         nint inst = GetModuleHandle(null);
-        // The class name carries the process id.
-        var cls = "RsNotice" + Environment.ProcessId;
+        var cls = ClassName;
         var wc = new WNDCLASSEX
         {
             cbSize = Marshal.SizeOf<WNDCLASSEX>(),
@@ -251,7 +252,7 @@ bars.Add(bar);
         List<nint> hs;
         lock (_lock) { hs = _windows.ToList(); _windows.Clear(); }
         foreach (var h in hs) DestroyWindow(h);
-        UnregisterClass("RsNotice" + Environment.ProcessId, GetModuleHandle(null));
+        UnregisterClass(ClassName, GetModuleHandle(null));
         _px.Clear(); // keyed by window handle, so stale ones can never be looked up again
         if (_font != 0) { DeleteObject(_font); _font = 0; }
     }
