@@ -131,7 +131,7 @@ public class AgentTests : IDisposable
     public void Pushed_branding_is_kept_announced_and_the_real_client_redraws_the_icon()
     {
         var dir = NewDir("agent");
-        var client = Path.Combine(StandInServer.Root, "001_RemoteSupportClient", "bin", "Debug");
+        var client = Path.Combine(StandInServer.Root, "RemoteSupport.Client", "bin", "Debug");
         var icon = Path.Combine(dir, "branding", "app-shortcut.ico");
         var id = StartAgent(dir, d =>
         {

@@ -174,7 +174,7 @@ public class SetupTests : IDisposable
     /// of its own; its device id once it has one.
     private (Process tray, string id) StartTray(string slug, string folder, params string[] args)
     {
-        var bin = Path.Combine(StandInServer.Root, "001_RemoteSupportClient", "bin", "Debug");
+        var bin = Path.Combine(StandInServer.Root, "RemoteSupport.Client", "bin", "Debug");
         Directory.CreateDirectory(Path.Combine(folder, "branding"));
         foreach (var f in Directory.GetFiles(bin).Where(f => !f.EndsWith(".pdb"))) File.Copy(f, Path.Combine(folder, Path.GetFileName(f)), true);
         File.WriteAllText(Path.Combine(folder, "branding", "brand.json"), _http.GetStringAsync(_server.Origin + "/download/" + slug + "/brand.json").Result);

@@ -82,7 +82,7 @@ public sealed class StandInServer : IDisposable
     /// folder and with its own user data, and returns its exit code.
     public static int RunClient(string folder, string fileName, params string[] args)
     {
-        var bin = Path.Combine(Root, "001_RemoteSupportClient", "bin", "Debug");
+        var bin = Path.Combine(Root, "RemoteSupport.Client", "bin", "Debug");
         Directory.CreateDirectory(folder);
         foreach (var f in Directory.GetFiles(bin, "*.dll")) File.Copy(f, Path.Combine(folder, Path.GetFileName(f)), true);
         File.Copy(Path.Combine(bin, "RemoteSupport.Client.exe"), Path.Combine(folder, fileName), true);
