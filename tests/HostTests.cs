@@ -13,7 +13,7 @@ namespace RemoteSupport.Tests;
 public class HostTests(StandInServer server)
 {
     private const string NorthwindKey = "nw-5c1e8a93f27d4b60";
-    private static readonly string HostExe = Path.Combine(StandInServer.Root, "003_RemoteSupportHost", "bin", "Debug", "RemoteSupport.Host.exe");
+    private static readonly string HostExe = Path.Combine(StandInServer.Root, "RemoteSupport.Host", "bin", "Debug", "RemoteSupport.Host.exe");
     private readonly HttpClient _http = new();
 
     /// Runs RemoteSupport.Host.exe under Mono with its own home and temp folders; the process, running.
