@@ -40,7 +40,7 @@ public class AgentTests : IDisposable
     /// `prepare` puts beside it), starts it and waits until the stand-in has it online; its device id.
     private string StartAgent(string dir, Action<string>? prepare = null)
     {
-        foreach (var f in Directory.GetFiles(Path.Combine(StandInServer.Root, "006_RemoteSupportAgent", "bin", "Debug")))
+        foreach (var f in Directory.GetFiles(Path.Combine(StandInServer.Root, "RemoteSupport.Agent", "bin", "Debug")))
             File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
         Directory.CreateDirectory(Path.Combine(dir, "branding"));
         File.WriteAllText(Path.Combine(dir, "branding", "brand.json"), _http.GetStringAsync(_server.Origin + "/download/northwind-help/brand.json").Result);
@@ -170,7 +170,7 @@ public class AgentTests : IDisposable
     {
         // The server's update folder holds the built agent (1.0.0.0); this one is older.
         var updates = Directory.CreateDirectory(Path.Combine(_server.DataDir, "updates")).FullName;
-        File.Copy(Path.Combine(StandInServer.Root, "006_RemoteSupportAgent", "bin", "Debug", "RemoteSupport.Agent.exe"), Path.Combine(updates, "RemoteSupport.Agent.exe"), true);
+        File.Copy(Path.Combine(StandInServer.Root, "RemoteSupport.Agent", "bin", "Debug", "RemoteSupport.Agent.exe"), Path.Combine(updates, "RemoteSupport.Agent.exe"), true);
         var install = NewDir("install");
         var reports = new List<UpdateReportMsg>();
         var started = new List<string>();
