@@ -214,7 +214,7 @@ public class LegacyTests : IDisposable
         l.Stop();
         Configure.Configure.UpdateConfigFiles("server-key", uri, "tech-pw", cert.PublicKey.Key.ToXmlString(false), cert.Subject, "Release", true, pfx, "pfx-pw");
 
-        var exe = Path.Combine(StandInServer.Root, "005_RemoteSupport/src/RemoteSupport/Proxy/bin/RemoteSupport.ProxyServer.exe");
+        var exe = Path.Combine(StandInServer.Root, "RemoteSupport/Proxy/bin/RemoteSupport.ProxyServer.exe");
         using var proxyProcess = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --urls {uri} --config \"{Path.Combine(_dir, "Proxy/RemoteSupport.ProxyServer.config")}\"")
             { UseShellExecute = false, RedirectStandardOutput = true })!;
         try
