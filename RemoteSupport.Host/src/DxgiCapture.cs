@@ -57,7 +57,7 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
         }
         long t1 = Stopwatch.GetTimestamp();
         long bytes = 0;
-        using EncoderParameters ep = JpegEncoder(jpegQuality);
+        using EncoderParameters ep = JpegParameters(jpegQuality);
         ImageCodecInfo codec = JpegCodec();
         for (int r = 0; r < output.Rows; r++)
         {
@@ -175,7 +175,7 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
     bool TryTakeFrame(Output o, out bool[] dirty, bool forceFull)
     {
         dirty = new bool[o.Cols * o.Rows];
-        bool first = o.Primed;
+        bool wasPrimed = o.Primed;
         _lastDiffMs = 0;
         if (o.HoldingFrame) { Dxgi.ReleaseFrame(o.Duplication); o.HoldingFrame = false; }
         int hr = Dxgi.AcquireNextFrame(o.Duplication,
@@ -192,9 +192,8 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
         {
             if (resource == 0) return false;
             if (info.LastPresentTime == 0 && info.AccumulatedFrames == 0 && !forceFull) return false;
-            nint texture = 0;
             Guid id = Dxgi.IID_ID3D11Texture2D;
-            if (Dxgi.QueryInterface(resource, ref id, out texture) != 0 || texture == 0)
+            if (Dxgi.QueryInterface(resource, ref id, out nint texture) != 0 || texture == 0)
             {
                 LastError = "the duplicated frame was not a texture";
                 return false;
@@ -219,7 +218,7 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
                             int x = c * Tile, y = r * Tile;
                             int w = Math.Min(Tile, o.Width - x), h = Math.Min(Tile, o.Height - y);
                             bool copied = CopyTileIfDifferent(mapped, o, x, y, w, h);
-                            dirty[i] = copied || forceFull || o.NeedsWholeFrame || !first;
+                            dirty[i] = copied || forceFull || o.NeedsWholeFrame || !wasPrimed;
                         }
                     _lastDiffMs = ScreenCapture.Ms(t0);
                     o.Primed = true;
@@ -483,7 +482,7 @@ public sealed class DxgiCapture : IScreenSource, IDisposable
     static ImageCodecInfo JpegCodec() => _jpeg ??= ImageCodecInfo.GetImageEncoders()
         .First(c => c.FormatID == ImageFormat.Jpeg.Guid);
     public readonly record struct GpuFrame(nint Device, nint Texture, int Width, int Height);
-    static EncoderParameters JpegEncoder(int quality)
+    static EncoderParameters JpegParameters(int quality)
     {
         EncoderParameters ep = new(1);
         ep.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(quality, 20, 95));
