@@ -36,12 +36,12 @@ public sealed class FramePacer
     /// <summary>Another frame of <paramref name="bytes"/> bytes was sent. It is marked as sent on a full line when at least half a window was already out, or a frame was held back within the last 250 ms.</summary>
     public void OnSent(int bytes, double nowMs)
     {
-        var cap = WindowBytes;
+        var window = WindowBytes;
         lock (_lock)
         {
             _sent++;
             if (!Active) return;
-            var full = _bytesOut >= cap / 2 || nowMs - _heldAt <= 250;
+            var full = _bytesOut >= window / 2 || nowMs - _heldAt <= 250;
             _out.Enqueue(new Frame(_sent, bytes, nowMs, _delivered, _deliveredAt == 0 ? nowMs : _deliveredAt, full));
             _bytesOut += bytes;
         }
