@@ -187,8 +187,8 @@ using var form = new ConsentForm(brand, technicianName, timeoutSeconds, visitorC
                 CancelButton = deny;
 
                 // Measured at the text width inside the card's own margins.
-int Need(string text, System.Drawing.Font w) =>
-                TextRenderer.MeasureText(text, w, new System.Drawing.Size(464, int.MaxValue),
+int Need(string text, System.Drawing.Font font) =>
+                TextRenderer.MeasureText(text, font, new System.Drawing.Size(464, int.MaxValue),
                     System.Windows.Forms.TextFormatFlags.WordBreak).Height;
 
                 Tick();
