@@ -47,7 +47,7 @@ public static class ExplorerSelection
 
     [ComImport, Guid("000214E2-0000-0000-C000-000000000046"),
      InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    private interface IShellBrowserWindow { [PreserveSig] int GetWindow(out nint hwnd); }
+    private interface IShellBrowser { [PreserveSig] int GetWindow(out nint hwnd); }
 
     /// <summary>
     /// What was asked and what came back.
@@ -89,22 +89,22 @@ public static class ExplorerSelection
     {
         if (!UserContext.IsSystem) return ReadHere();
         string dir = Path.Combine(UserContext.ProfileDirectory, "AppData", "Local", "Temp", "RemoteSupport", "paste");
-        string at = Path.Combine(dir, $"selection-{Guid.NewGuid():N}.json");
+        string answerPath = Path.Combine(dir, $"selection-{Guid.NewGuid():N}.json");
         try
         {
             Directory.CreateDirectory(dir);
             if (!UserProcess.RunAsInteractiveUser(
                     Environment.ProcessPath ?? "",
-                    $"--get-selection \"{at}\"",
+                    $"--get-selection \"{answerPath}\"",
                     12000, out int exit, out string why))
                 return new Answer { Why = $"could not ask the person's session ({why})" };
-            if (exit != HelperOk || !File.Exists(at))
+            if (exit != HelperOk || !File.Exists(answerPath))
                 return new Answer { Why = "the person's session did not answer" };
-            return JsonSerializer.Deserialize<Answer>(File.ReadAllText(at)) ?? new Answer { Why = "the answer could not be read" };
+            return JsonSerializer.Deserialize<Answer>(File.ReadAllText(answerPath)) ?? new Answer { Why = "the answer could not be read" };
         }
         catch (Exception e) { return new Answer { Why = $"{e.GetType().Name}: {e.Message}" }; }
         // Our own answer file, removed whatever happened.
-        finally { try { File.Delete(at); } catch { } }
+        finally { try { File.Delete(answerPath); } catch { } }
     }
 
     /// <summary>
@@ -230,7 +230,7 @@ public static class ExplorerSelection
                 return false;
             try
             {
-                return ((IShellBrowserWindow)Marshal.GetObjectForIUnknown(browser)).GetWindow(out nint window) == 0
+                return ((IShellBrowser)Marshal.GetObjectForIUnknown(browser)).GetWindow(out nint window) == 0
                        && window != IntPtr.Zero
                        && IsWindowVisible(window);
             }
