@@ -31,11 +31,11 @@ public static class AudioDiagnostics
             try
             {
                 enumerator = AudioInterop.Enumerator();
-                string defaultPlay = DefaultId(enumerator, 0);
+                string defaultConsole = DefaultId(enumerator, 0);
                 string defaultMulti = DefaultId(enumerator, 1);
                 string defaultComms = DefaultId(enumerator, 2);
 
-                AddEndpoints(enumerator, AudioInterop.ERender, msg, defaultPlay, defaultMulti, defaultComms);
+                AddEndpoints(enumerator, AudioInterop.ERender, msg, defaultConsole, defaultMulti, defaultComms);
                 AddEndpoints(enumerator, AudioInterop.ECapture, msg, "", "", "");
 
                 if (defaultMulti.Length > 0)

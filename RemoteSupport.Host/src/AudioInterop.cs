@@ -142,7 +142,7 @@ public static class AudioInterop
 
     public static string StateName(int state) => state switch
     {
-        1 => "active",
+        DEVICE_STATE_ACTIVE => "active",
         2 => "DISABLED",
         4 => "NOT PRESENT",
         8 => "UNPLUGGED",
