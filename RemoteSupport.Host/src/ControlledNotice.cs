@@ -185,12 +185,11 @@ public sealed class ControlledNotice : IDisposable
         _proc ??= Paint;
 
         nint inst = GetModuleHandle(null);
-        var cls = ClassName;
         var wc = new WNDCLASSEX
         {
             cbSize = Marshal.SizeOf<WNDCLASSEX>(),
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
-            hInstance = inst, lpszClassName = cls, hCursor = LoadCursor(0, 32512),
+            hInstance = inst, lpszClassName = ClassName, hCursor = LoadCursor(0, 32512),
         };
         RegisterClassEx(ref wc);
 
@@ -212,7 +211,7 @@ var bars = new List<Rectangle>();
 
             // Clicks pass straight through, and the strip stays off the taskbar.
             var hwnd = CreateWindowEx(WS_EX_TOPMOST | WS_EX_TRANSPARENT | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE | WS_EX_LAYERED,
-                cls, "Being controlled remotely", WS_POPUP,
+                ClassName, "Being controlled remotely", WS_POPUP,
                 bar.X, bar.Y, bar.Width, bar.Height, 0, 0, inst, 0);
             if (hwnd == 0) throw new InvalidOperationException($"CreateWindowEx failed ({Marshal.GetLastWin32Error()})");
             // Tracked at once, so that a failure further down still leaves it to be destroyed.
