@@ -205,19 +205,19 @@ public sealed class H264Decoder : IDisposable
         if (hr != 0 || buf == 0) return false;
         try
         {
-            nint p2 = 0;
-            if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out p2) == 0 && p2 != 0)
+            nint buffer2d = 0;
+            if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out buffer2d) == 0 && buffer2d != 0)
             {
                 try
                 {
-                    hr = Mf.Lock2D(p2, out var scan, out var pitch);
+                    hr = Mf.Lock2D(buffer2d, out var scan, out var pitch);
                     if (hr != 0 || scan == 0) return false;
                     try { Convert((byte*)scan, pitch); }
-                    finally { Mf.Unlock2D(p2); }
+                    finally { Mf.Unlock2D(buffer2d); }
                     Decoded++;
                     return true;
                 }
-                finally { Mf.Release(p2); }
+                finally { Mf.Release(buffer2d); }
             }
 
             // Contiguous fallback, for buffers that cannot give a 2D view:

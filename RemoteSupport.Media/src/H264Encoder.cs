@@ -133,7 +133,7 @@ public sealed class H264Encoder : IDisposable
                 ? $"the encoder enumeration itself failed: {Mf.Explain(Mf.LastEnumResult)}"
                 : "this machine has no H.264 encoder that Media Foundation can reach");
 
-        var work = new List<string>();
+        var refused = new List<string>();
         try
         {
             foreach (var activate in enumerated)
@@ -144,7 +144,7 @@ public sealed class H264Encoder : IDisposable
                     continue;
 
                 var mft = MfTransform.TryActivate(activate, out var why);
-                if (mft is null) { work.Add(why); continue; }
+                if (mft is null) { refused.Add(why); continue; }
 
                 try
                 {
@@ -156,7 +156,7 @@ public sealed class H264Encoder : IDisposable
                 }
                 catch (Exception ex)
                 {
-                    work.Add($"{mft.Name}: {ex.Message}");
+                    refused.Add($"{mft.Name}: {ex.Message}");
                     _convert?.Dispose();
                     _convert = null;
                     mft.Dispose();
@@ -168,7 +168,7 @@ public sealed class H264Encoder : IDisposable
             foreach (var p in enumerated) Mf.Release(p);
         }
         throw new NotSupportedException(
-            "no H.264 encoder would take this screen - " + string.Join("; ", work));
+            "no H.264 encoder would take this screen - " + string.Join("; ", refused));
     }
 
     const uint RateControlCbr = 0;

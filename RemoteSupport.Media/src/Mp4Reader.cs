@@ -37,7 +37,7 @@ public static partial class Mp4Reader
             ScreenRecorder.Check(GetCurrentMediaType(reader, FirstVideo, out actual), "reading the frame format");
 
             var (w, h) = Mf.GetPair(actual, ref Mf.MF_MT_FRAME_SIZE);
-            int stride = Mf.GetUINT32(actual, Mf.MF_MT_DEFAULT_STRIDE, out uint unsigned) >= 0 ? (int)unsigned : (int)(w * 4);
+            int stride = Mf.GetUINT32(actual, Mf.MF_MT_DEFAULT_STRIDE, out uint defaultStride) >= 0 ? (int)defaultStride : (int)(w * 4);
 
             int frames = 0;
             long lastTime = 0;
