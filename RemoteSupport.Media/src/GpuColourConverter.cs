@@ -32,7 +32,7 @@ internal sealed class GpuColourConverter : IDisposable
             Mf.MFT_ENUM_FLAG_FIELDOFUSE | Mf.MFT_ENUM_FLAG_LOCALMFT | Mf.MFT_ENUM_FLAG_SORTANDFILTER,
             Mf.MFMediaType_Video, Mf.MFVideoFormat_ARGB32, Mf.MFMediaType_Video, Mf.MFVideoFormat_NV12);
         if (found.Count == 0)
-            throw new NotSupportedException(Mf.LastEnumResult != 0
+            throw new NotSupportedException(Mf.LastEnumResult != Mf.S_OK
                 ? $"the video processor enumeration failed: {Mf.Explain(Mf.LastEnumResult)}"
                 : "this machine has no video processor to convert BGRA to NV12");
 
@@ -66,7 +66,7 @@ internal sealed class GpuColourConverter : IDisposable
     void Configure(MediaDevice device, int sourceWidth, int sourceHeight)
     {
         var hr = _mft.SetD3DManager(device.Manager);
-        if (hr != 0) throw new NotSupportedException($"it refused our Direct3D device ({Mf.Explain(hr)})");
+        if (hr != Mf.S_OK) throw new NotSupportedException($"it refused our Direct3D device ({Mf.Explain(hr)})");
 
         var inType = MfTransform.NewVideoType(Mf.MFVideoFormat_ARGB32);
         try
@@ -74,7 +74,7 @@ internal sealed class GpuColourConverter : IDisposable
             Mf.SetPair(inType, ref Mf.MF_MT_FRAME_SIZE, (uint)sourceWidth, (uint)sourceHeight);
             Mf.SetPair(inType, ref Mf.MF_MT_FRAME_RATE, (uint)_fps, 1);
             hr = Mf.SetInputType(_mft.Handle, 0, inType, 0);
-            if (hr != 0) throw new NotSupportedException($"it would not take BGRA at {sourceWidth}x{sourceHeight} ({Mf.Explain(hr)})");
+            if (hr != Mf.S_OK) throw new NotSupportedException($"it would not take BGRA at {sourceWidth}x{sourceHeight} ({Mf.Explain(hr)})");
         }
         finally { Mf.Release(inType); }
 
@@ -89,7 +89,7 @@ internal sealed class GpuColourConverter : IDisposable
         {
             Mf.SetPair(outType, ref Mf.MF_MT_FRAME_SIZE, (uint)_width, (uint)_height);
             Mf.SetPair(outType, ref Mf.MF_MT_FRAME_RATE, (uint)_fps, 1);
-            return Mf.SetOutputType(_mft.Handle, 0, outType, 0) == 0;
+            return Mf.SetOutputType(_mft.Handle, 0, outType, 0) == Mf.S_OK;
         }
         finally { Mf.Release(outType); }
     }

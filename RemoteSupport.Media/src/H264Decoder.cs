@@ -100,7 +100,7 @@ public sealed class H264Decoder : IDisposable
             Mf.SetPair(inType, ref Mf.MF_MT_FRAME_SIZE, (uint)Width, (uint)Height);
             Mf.SetPair(inType, ref Mf.MF_MT_FRAME_RATE, 30, 1);
             var hr = Mf.SetInputType(mft.Handle, 0, inType, 0);
-            if (hr != 0)
+            if (hr != Mf.S_OK)
                 throw new NotSupportedException($"it would not take H.264 ({Mf.Explain(hr)})");
         }
         finally { Mf.Release(inType); }
@@ -122,12 +122,12 @@ public sealed class H264Decoder : IDisposable
         for (uint typeIndex = 0; ; typeIndex++)
         {
             var hr = Mf.GetOutputAvailableType(mft.Handle, 0, typeIndex, out var type);
-            if (hr != 0 || type == 0) break;
+            if (hr != Mf.S_OK || type == 0) break;
             try
             {
                 hr = Mf.GetGUID(type, ref Mf.MF_MT_SUBTYPE, out var sub);
-                if (hr != 0 || sub != Mf.MFVideoFormat_NV12) continue;
-                if (Mf.SetOutputType(mft.Handle, 0, type, 0) != 0) continue;
+                if (hr != Mf.S_OK || sub != Mf.MFVideoFormat_NV12) continue;
+                if (Mf.SetOutputType(mft.Handle, 0, type, 0) != Mf.S_OK) continue;
 
                 // The offered type carries the real picture size, which is
                 // not always the size the stream asks for.
@@ -167,7 +167,7 @@ public sealed class H264Decoder : IDisposable
             var sample = MfTransform.WrapBytes(packet, _frame * _frameDuration, _frameDuration);
             try
             {
-                if (!_mft.TryInput(sample, out var hr) && hr != 0)
+                if (!_mft.TryInput(sample, out var hr) && hr != Mf.S_OK)
                 {
                     Failures++;
                     LastError = $"the decoder refused a packet: {Mf.Explain(hr)}";
@@ -202,16 +202,16 @@ public sealed class H264Decoder : IDisposable
         // a contiguous lock of a 2D surface does not give the picture's
         // pitch, and converting at the wrong pitch skews every row.
         var hr = Mf.GetBufferByIndex(sample, 0, out var buf);
-        if (hr != 0 || buf == 0) return false;
+        if (hr != Mf.S_OK || buf == 0) return false;
         try
         {
             nint buffer2d = 0;
-            if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out buffer2d) == 0 && buffer2d != 0)
+            if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out buffer2d) == Mf.S_OK && buffer2d != 0)
             {
                 try
                 {
                     hr = Mf.Lock2D(buffer2d, out var scan, out var pitch);
-                    if (hr != 0 || scan == 0) return false;
+                    if (hr != Mf.S_OK || scan == 0) return false;
                     try { Convert((byte*)scan, pitch); }
                     finally { Mf.Unlock2D(buffer2d); }
                     Decoded++;
@@ -223,7 +223,7 @@ public sealed class H264Decoder : IDisposable
             // Contiguous fallback, for buffers that cannot give a 2D view:
             // the picture is taken to be packed at Width.
             hr = Mf.Lock(buf, out var p, out var cap, out var cur);
-            if (hr != 0 || p == 0) return false;
+            if (hr != Mf.S_OK || p == 0) return false;
             try { Convert((byte*)p, Width); }
             finally { Mf.Unlock(buf); }
             Decoded++;

@@ -129,7 +129,7 @@ public sealed class H264Encoder : IDisposable
             Mf.MFMediaType_Video, Mf.MFVideoFormat_NV12,
             Mf.MFMediaType_Video, Mf.MFVideoFormat_H264);
         if (enumerated.Count == 0)
-            throw new NotSupportedException(Mf.LastEnumResult != 0
+            throw new NotSupportedException(Mf.LastEnumResult != Mf.S_OK
                 ? $"the encoder enumeration itself failed: {Mf.Explain(Mf.LastEnumResult)}"
                 : "this machine has no H.264 encoder that Media Foundation can reach");
 
@@ -171,18 +171,15 @@ public sealed class H264Encoder : IDisposable
             "no H.264 encoder would take this screen - " + string.Join("; ", refused));
     }
 
-    const uint RateControlCbr = 0;
-    const uint H264ProfileMain = 77;
-
     void Configure (MfTransform mft)
     {
         // Must accept D3D surfaces or using it costs what it was meant to save.
         bool aware = false;
-        if (Mf.GetAttributes(mft.Handle, out var attrs) == 0 && attrs != 0)
+        if (Mf.GetAttributes(mft.Handle, out var attrs) == Mf.S_OK && attrs != 0)
         {
             try
             {
-                aware = Mf.GetUINT32(attrs, ref Mf.MF_SA_D3D11_AWARE, out var a) == 0 && a != 0;
+                aware = Mf.GetUINT32(attrs, ref Mf.MF_SA_D3D11_AWARE, out var a) == Mf.S_OK && a != 0;
             }
             finally { Mf.Release(attrs); }
         }
@@ -191,13 +188,13 @@ public sealed class H264Encoder : IDisposable
                 "it cannot take frames from the graphics card, so using it would mean copying every frame back to the CPU");
 
         var hr = mft.SetD3DManager(_device.Manager);
-        if (hr != 0)
+        if (hr != Mf.S_OK)
             throw new NotSupportedException(
                 $"it refused our Direct3D device ({Mf.Explain(hr)})");
 
         if (mft.CodecApi != 0)
         {
-            Mf.CodecSetUInt32(mft.CodecApi, ref Mf.CODECAPI_AVEncCommonRateControlMode, RateControlCbr);
+            Mf.CodecSetUInt32(mft.CodecApi, ref Mf.CODECAPI_AVEncCommonRateControlMode, Mf.eAVEncCommonRateControlMode_CBR);
             Mf.CodecSetUInt32(mft.CodecApi, ref Mf.CODECAPI_AVEncCommonMeanBitRate, (uint)Bitrate);
             Mf.CodecSetBool(mft.CodecApi, ref Mf.CODECAPI_AVLowLatencyMode, true);
 
@@ -214,10 +211,10 @@ public sealed class H264Encoder : IDisposable
             Mf.SetPair(outType, ref Mf.MF_MT_FRAME_RATE, (uint)Fps, 1);
             Mf.SetUINT32(outType, ref Mf.MF_MT_AVG_BITRATE, (uint)Bitrate);
             // Main profile.
-            Mf.SetUINT32(outType, ref Mf.MF_MT_MPEG2_PROFILE, H264ProfileMain);
+            Mf.SetUINT32(outType, ref Mf.MF_MT_MPEG2_PROFILE, Mf.eAVEncH264VProfile_Main);
 
             hr = Mf.SetOutputType(mft.Handle, 0, outType, 0);
-            if (hr != 0)
+            if (hr != Mf.S_OK)
                 throw new NotSupportedException(
                     $"it would not produce H.264 at {Width}x{Height} ({Mf.Explain(hr)})");
         }
@@ -262,7 +259,7 @@ public sealed class H264Encoder : IDisposable
         if (_encode.CodecApi == 0) return false;
         int v = Math.Clamp(bitsPerSecond, 100_000, 20_000_000);
         if (v == CurrentBitrate) return true;
-        if (Mf.CodecSetUInt32(_encode.CodecApi, ref Mf.CODECAPI_AVEncCommonMeanBitRate, (uint)v) != 0)
+        if (Mf.CodecSetUInt32(_encode.CodecApi, ref Mf.CODECAPI_AVEncCommonMeanBitRate, (uint)v) != Mf.S_OK)
             return false;
         CurrentBitrate = v;
         return true;
@@ -275,8 +272,8 @@ public sealed class H264Encoder : IDisposable
     bool RenegotiateOutput ()
     {
         int hr = Mf.GetOutputAvailableType(_encode.Handle, 0, 0, out var type);
-        if (hr != 0 || type == 0) return false;
-        try { return Mf.SetOutputType(_encode.Handle, 0, type, 0) == 0; }
+        if (hr != Mf.S_OK || type == 0) return false;
+        try { return Mf.SetOutputType(_encode.Handle, 0, type, 0) == Mf.S_OK; }
         finally { Mf.Release(type); }
     }
 
@@ -287,7 +284,7 @@ public sealed class H264Encoder : IDisposable
         {
             Mf.SetPair(inType, ref Mf.MF_MT_FRAME_SIZE, (uint)Width, (uint)Height);
             Mf.SetPair(inType, ref Mf.MF_MT_FRAME_RATE, (uint)Fps, 1);
-            return Mf.SetInputType(mft.Handle, 0, inType, 0) == 0;
+            return Mf.SetInputType(mft.Handle, 0, inType, 0) == Mf.S_OK;
         }
         finally { Mf.Release(inType); }
     }
@@ -300,16 +297,16 @@ public sealed class H264Encoder : IDisposable
     unsafe void CaptureSequenceHeader (MfTransform mft)
     {
         int hr = Mf.GetOutputCurrentType(mft.Handle, 0, out var type);
-        if (hr != 0 || type == 0) return;
+        if (hr != Mf.S_OK || type == 0) return;
         try
         {
             hr = Mf.GetBlobSize(type, ref Mf.MF_MT_MPEG_SEQUENCE_HEADER, out uint size);
-            if (hr != 0 || size == 0 || size > 4096) return;
+            if (hr != Mf.S_OK || size == 0 || size > 4096) return;
             var buf = new byte[size];
             fixed (byte* p = buf)
             {
                 hr = Mf.GetBlob(type, ref Mf.MF_MT_MPEG_SEQUENCE_HEADER, p, size, out uint got);
-                if (hr == 0 && got > 0)
+                if (hr == Mf.S_OK && got > 0)
                     _sequenceHeader = buf[..(int)got];
             }
         }
@@ -358,7 +355,7 @@ public sealed class H264Encoder : IDisposable
             {
                 try
                 {
-                    bool key = Mf.GetUINT32(encoded, ref Mf.MFSampleExtension_CleanPoint, out var k) == 0 && k != 0;
+                    bool key = Mf.GetUINT32(encoded, ref Mf.MFSampleExtension_CleanPoint, out var k) == Mf.S_OK && k != 0;
                     byte[] data = MfTransform.ReadSample(encoded);
                     // The sequence header goes in front of a key packet that
                     // does not already start with one.
@@ -451,9 +448,9 @@ public static class MediaInventory
         // -- encoders, decoders and processors, by enumeration flags ----
 
         Add(lines, "video encoder", "everything", Mf.MFT_CATEGORY_VIDEO_ENCODER, 0x5F);
-        Add(lines, "video encoder", "hardware only", Mf.MFT_CATEGORY_VIDEO_ENCODER, 0x04);
-        Add(lines, "video encoder", "synchronous only", Mf.MFT_CATEGORY_VIDEO_ENCODER, 0x01);
-        Add(lines, "video encoder", "asynchronous only", Mf.MFT_CATEGORY_VIDEO_ENCODER, 0x02);
+        Add(lines, "video encoder", "hardware only", Mf.MFT_CATEGORY_VIDEO_ENCODER, Mf.MFT_ENUM_FLAG_HARDWARE);
+        Add(lines, "video encoder", "synchronous only", Mf.MFT_CATEGORY_VIDEO_ENCODER, Mf.MFT_ENUM_FLAG_SYNCMFT);
+        Add(lines, "video encoder", "asynchronous only", Mf.MFT_CATEGORY_VIDEO_ENCODER, Mf.MFT_ENUM_FLAG_ASYNCMFT);
         Add(lines, "video encoder", "no flags at all", Mf.MFT_CATEGORY_VIDEO_ENCODER, 0x00);
         Add(lines, "video decoder", "everything", Mf.MFT_CATEGORY_VIDEO_DECODER, 0x5F);
         Add(lines, "video processor", "everything", Mf.MFT_CATEGORY_VIDEO_PROCESSOR, 0x5F);
@@ -482,7 +479,7 @@ public static class MediaInventory
     static void Filtered (List<Line> lines, string category, string filter, Guid cat, uint flags, Guid inSub, Guid outSub)
     {
         var found = Mf.Enumerate(cat, flags, Mf.MFMediaType_Video, inSub, Mf.MFMediaType_Video, outSub);
-        if (Mf.LastEnumResult != 0)
+        if (Mf.LastEnumResult != Mf.S_OK)
         {
             lines.Add(new(category, filter, $"(the enumeration failed: {Mf.Explain(Mf.LastEnumResult)})"));
             return;
@@ -516,19 +513,19 @@ public sealed class MediaDevice : IDisposable
 
         // Media Foundation's utilities refuse a device that has not said it is
         // safe from multiple threads, even though we use it from one.
-        if (Mf.QueryInterface(d3dDevice, ref Mf.IID_ID3D10Multithread, out var mt) == 0 && mt != 0)
+        if (Mf.QueryInterface(d3dDevice, ref Mf.IID_ID3D10Multithread, out var mt) == Mf.S_OK && mt != 0)
         {
             try { Mf.SetMultithreadProtected(mt, true); }
             finally { Mf.Release(mt); }
         }
 
         var hr = Mf.MFCreateDXGIDeviceManager(out var token, out var mgr);
-        if (hr != 0 || mgr == 0)
+        if (hr != Mf.S_OK || mgr == 0)
             throw new NotSupportedException(
                 $"a Direct3D device manager could not be created: {Mf.Explain(hr)}");
 
         hr = Mf.ResetDevice(mgr, d3dDevice, token);
-        if (hr != 0)
+        if (hr != Mf.S_OK)
         {
             Mf.Release(mgr);
             throw new NotSupportedException(

@@ -206,7 +206,7 @@ internal static partial class Mf
     // ----------------------------------------------------------------------
     public static string Explain(int hr) => hr switch
     {
-        0 => "ok",
+        S_OK => "ok",
         MF_E_TRANSFORM_NEED_MORE_INPUT => "the transform wants more input before it will produce anything",
         MF_E_TRANSFORM_STREAM_CHANGE => "the transform's output format changed and must be set again",
         MF_E_TRANSFORM_TYPE_NOT_SET => "the transform's media types have not been set",

@@ -13,8 +13,6 @@ public static partial class Mp4Reader
 
     private const uint FirstVideo = 0xFFFFFFFC;
 
-    private const uint MF_VERSION = 0x20070;
-    private const uint MFSTARTUP_FULL = 0;
     private const uint MF_SOURCE_READERF_ENDOFSTREAM = 2;
 
     [DllImport("mfreadwrite.dll", CharSet = CharSet.Unicode)]
@@ -22,7 +20,7 @@ public static partial class Mp4Reader
 
     public static Info Read(string path)
     {
-        ScreenRecorder.Check(Mf.MFStartup(MF_VERSION, MFSTARTUP_FULL), "starting Media Foundation");
+        ScreenRecorder.Check(Mf.MFStartup(Mf.MF_VERSION, Mf.MFSTARTUP_FULL), "starting Media Foundation");
         nint attributes = 0, reader = 0, offered = 0, actual = 0;
         try
         {

@@ -35,7 +35,7 @@ public sealed partial class ScreenRecorder : IDisposable
         width &= ~1;                                        // the encoder wants even sizes
         height &= ~1;
         if (width < 16 || height < 16) throw new ArgumentException($"a {width}x{height} recording is too small");
-        Check(Mf.MFStartup(0x20070, 0), "starting Media Foundation");   // MF_VERSION
+        Check(Mf.MFStartup(Mf.MF_VERSION, Mf.MFSTARTUP_FULL), "starting Media Foundation");
         nint attrs = 0, writer = 0, outType = 0, inType = 0;
         bool made = false;
         try
@@ -124,7 +124,7 @@ public sealed partial class ScreenRecorder : IDisposable
         var sub = Mf.MF_MT_SUBTYPE;
         Mf.SetGUID(type, ref sub, ref subtype);
         var interlace = Mf.MF_MT_INTERLACE_MODE;
-        Mf.SetUINT32(type, ref interlace, 2);               // progressive
+        Mf.SetUINT32(type, ref interlace, Mf.MFVideoInterlace_Progressive);
         var frameSize = Mf.MF_MT_FRAME_SIZE;
         Mf.SetPair(type, ref frameSize, (uint)w, (uint)h);
         var frameRate = Mf.MF_MT_FRAME_RATE;
