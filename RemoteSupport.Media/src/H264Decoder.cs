@@ -179,7 +179,7 @@ public sealed class H264Decoder : IDisposable
 
             for (int i = 0; i < 2; i++)
             {
-                if (_mft.TryOutput(out var dec, out var renegotiate, out var outHr))
+                if (_mft.TryOutput(out var dec, out var renegotiate, out _))
                 {
                     try { return Take(dec); }
                     finally { Mf.Release(dec); }
@@ -205,8 +205,7 @@ public sealed class H264Decoder : IDisposable
         if (hr != Mf.S_OK || buf == 0) return false;
         try
         {
-            nint buffer2d = 0;
-            if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out buffer2d) == Mf.S_OK && buffer2d != 0)
+            if (Mf.QueryInterface(buf, ref Mf.IID_IMF2DBuffer, out var buffer2d) == Mf.S_OK && buffer2d != 0)
             {
                 try
                 {
@@ -222,7 +221,7 @@ public sealed class H264Decoder : IDisposable
 
             // Contiguous fallback, for buffers that cannot give a 2D view:
             // the picture is taken to be packed at Width.
-            hr = Mf.Lock(buf, out var p, out var cap, out var cur);
+            hr = Mf.Lock(buf, out var p, out _, out _);
             if (hr != Mf.S_OK || p == 0) return false;
             try { Convert((byte*)p, Width); }
             finally { Mf.Unlock(buf); }

@@ -340,7 +340,7 @@ public sealed class H264Encoder : IDisposable
 
             // An encoder that will not accept this frame costs exactly one
             // dropped frame, and the instance stays in the caller's hands.
-            if (!_encode.TryInput(src, out var hrIn))
+            if (!_encode.TryInput(src, out _))
                 Dropped++;
             _frame++;
         }
@@ -351,7 +351,7 @@ public sealed class H264Encoder : IDisposable
         int renegotiations = 0;
         while (true)
         {
-            if (_encode.TryOutput(out var encoded, out var changed, out var outHr))
+            if (_encode.TryOutput(out var encoded, out var changed, out _))
             {
                 try
                 {

@@ -255,7 +255,7 @@ internal static partial class Mf
     /// <summary>The codec's name, for the log.</summary>
     public static string FriendlyName(nint activate)
     {
-        if (GetAllocatedString(activate, ref MFT_FRIENDLY_NAME_Attribute, out var s, out var len) != S_OK || s == nint.Zero) return "unnamed";
+        if (GetAllocatedString(activate, ref MFT_FRIENDLY_NAME_Attribute, out var s, out _) != S_OK || s == nint.Zero) return "unnamed";
         try { return Marshal.PtrToStringUni(s) ?? "unnamed"; }
         finally { CoTaskMemFree(s); }
     }

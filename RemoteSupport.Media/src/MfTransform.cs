@@ -380,8 +380,7 @@ internal sealed class MfTransform : IDisposable
     {
         if (Mf.MFCreateMemoryBuffer((uint)data.Length, out var buffer) != S_OK || buffer == nint.Zero)
             throw new NotSupportedException("Media Foundation would not create a memory buffer");
-        nint dst; uint maxLen, curLen;
-        if (Mf.Lock(buffer, out dst, out maxLen, out curLen) != S_OK)
+        if (Mf.Lock(buffer, out var dst, out _, out _) != S_OK)
         { Mf.Release(buffer); throw new NotSupportedException("a memory buffer could not be locked"); }
         try { data.CopyTo(new Span<byte>((void*)dst, data.Length)); }
         finally { Mf.Unlock(buffer); }

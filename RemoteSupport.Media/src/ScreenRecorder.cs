@@ -41,18 +41,15 @@ public sealed partial class ScreenRecorder : IDisposable
         try
         {
             Check(MFCreateAttributes(out attrs, 1), "creating the writer's attributes");
-            var throttling = MF_SINK_WRITER_DISABLE_THROTTLING;
-            Mf.SetUINT32(attrs, ref throttling, 1);
+            Mf.SetUINT32(attrs, ref MF_SINK_WRITER_DISABLE_THROTTLING, 1);
             Check(MFCreateSinkWriterFromURL(path, 0, attrs, out writer), "opening the file for the recording");
             Check(Mf.MFCreateMediaType(out outType), "creating the H.264 type");
             SetVideo(outType, Mf.MFVideoFormat_H264, width, height, fps);
-            var bitrate = Mf.MF_MT_AVG_BITRATE;
-            Mf.SetUINT32(outType, ref bitrate, (uint)bitsPerSecond);
+            Mf.SetUINT32(outType, ref Mf.MF_MT_AVG_BITRATE, (uint)bitsPerSecond);
             Check(AddStream(writer, outType, out var stream), "adding the video stream");
             Check(Mf.MFCreateMediaType(out inType), "creating the input type");
             SetVideo(inType, MFVideoFormat_RGB32, width, height, fps);
-            var stride = Mf.MF_MT_DEFAULT_STRIDE;
-            Mf.SetUINT32(inType, ref stride, (uint)(width * 4));
+            Mf.SetUINT32(inType, ref Mf.MF_MT_DEFAULT_STRIDE, (uint)(width * 4));
             Check(SetInputMediaType(writer, stream, inType), "setting the input to 32-bit frames (the H.264 encoder may be missing)");
             Check(BeginWriting(writer), "starting to write");
             var recorder = new ScreenRecorder(writer, stream, width, height);
@@ -118,19 +115,12 @@ public sealed partial class ScreenRecorder : IDisposable
 
     static void SetVideo(nint type, Guid subtype, int w, int h, int fps)
     {
-        var major = Mf.MF_MT_MAJOR_TYPE;
-        var video = Mf.MFMediaType_Video;
-        Mf.SetGUID(type, ref major, ref video);
-        var sub = Mf.MF_MT_SUBTYPE;
-        Mf.SetGUID(type, ref sub, ref subtype);
-        var interlace = Mf.MF_MT_INTERLACE_MODE;
-        Mf.SetUINT32(type, ref interlace, Mf.MFVideoInterlace_Progressive);
-        var frameSize = Mf.MF_MT_FRAME_SIZE;
-        Mf.SetPair(type, ref frameSize, (uint)w, (uint)h);
-        var frameRate = Mf.MF_MT_FRAME_RATE;
-        Mf.SetPair(type, ref frameRate, (uint)fps, 1);
-        var aspect = Mf.MF_MT_PIXEL_ASPECT_RATIO;
-        Mf.SetPair(type, ref aspect, 1, 1);
+        Mf.SetGUID(type, ref Mf.MF_MT_MAJOR_TYPE, ref Mf.MFMediaType_Video);
+        Mf.SetGUID(type, ref Mf.MF_MT_SUBTYPE, ref subtype);
+        Mf.SetUINT32(type, ref Mf.MF_MT_INTERLACE_MODE, Mf.MFVideoInterlace_Progressive);
+        Mf.SetPair(type, ref Mf.MF_MT_FRAME_SIZE, (uint)w, (uint)h);
+        Mf.SetPair(type, ref Mf.MF_MT_FRAME_RATE, (uint)fps, 1);
+        Mf.SetPair(type, ref Mf.MF_MT_PIXEL_ASPECT_RATIO, 1, 1);
     }
 
     internal static void Check(int hr, string what)
