@@ -13,8 +13,6 @@ public static partial class Mp4Reader
 
     private const uint FirstVideo = 0xFFFFFFFC;
 
-    private const uint MF_VERSION = 0x20070;
-    private const uint MFSTARTUP_FULL = 0;
     private const uint MF_SOURCE_READERF_ENDOFSTREAM = 2;
 
     [DllImport("mfreadwrite.dll", CharSet = CharSet.Unicode)]
@@ -22,7 +20,7 @@ public static partial class Mp4Reader
 
     public static Info Read(string path)
     {
-        ScreenRecorder.Check(Mf.MFStartup(MF_VERSION, MFSTARTUP_FULL), "starting Media Foundation");
+        ScreenRecorder.Check(Mf.MFStartup(Mf.MF_VERSION, Mf.MFSTARTUP_FULL), "starting Media Foundation");
         nint attributes = 0, reader = 0, offered = 0, actual = 0;
         try
         {
@@ -37,7 +35,7 @@ public static partial class Mp4Reader
             ScreenRecorder.Check(GetCurrentMediaType(reader, FirstVideo, out actual), "reading the frame format");
 
             var (w, h) = Mf.GetPair(actual, ref Mf.MF_MT_FRAME_SIZE);
-            int stride = Mf.GetUINT32(actual, Mf.MF_MT_DEFAULT_STRIDE, out uint unsigned) >= 0 ? (int)unsigned : (int)(w * 4);
+            int stride = Mf.GetUINT32(actual, Mf.MF_MT_DEFAULT_STRIDE, out uint defaultStride) >= 0 ? (int)defaultStride : (int)(w * 4);
 
             int frames = 0;
             long lastTime = 0;
