@@ -200,11 +200,11 @@ public sealed class AgentService : BackgroundService
     {
         try
         {
-            string png  = Path.Combine(_brand.BaseDirectory, "branding", "app-shortcut.ico");
+            string icon = Path.Combine(_brand.BaseDirectory, "branding", "app-shortcut.ico");
             string exe  = Path.Combine(_brand.BaseDirectory, "RemoteSupport.Client.exe");
-            if (!File.Exists(png) || !File.Exists(exe)) return;
+            if (!File.Exists(icon) || !File.Exists(exe)) return;
 
-            var psi = new System.Diagnostics.ProcessStartInfo(exe, $"--write-icon \"{png}\"")
+            var psi = new System.Diagnostics.ProcessStartInfo(exe, $"--write-icon \"{icon}\"")
             {
                 UseShellExecute = false, CreateNoWindow = true,
             };
