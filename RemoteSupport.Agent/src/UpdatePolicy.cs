@@ -42,16 +42,16 @@ internal static class UpdatePolicy
             throw new InvalidDataException("Untrusted release signature.");
         using var doc = JsonDocument.Parse(manifest);
         var root = doc.RootElement;
-        string[] s = ["schema", "product", "platform", "version", "minVersion", "size", "sha256"];
-        string[] p = root.EnumerateObject().Select(p => p.Name).ToArray();
-        if (p.Length != s.Length || p.Distinct().Count() != s.Length || p.Except(s).Any() ||
+        string[] fields = ["schema", "product", "platform", "version", "minVersion", "size", "sha256"];
+        string[] names = root.EnumerateObject().Select(p => p.Name).ToArray();
+        if (names.Length != fields.Length || names.Distinct().Count() != fields.Length || names.Except(fields).Any() ||
             root.GetProperty("schema").GetInt32() != 1 || root.GetProperty("product").GetString() != "AlviLor.Agent" ||
             root.GetProperty("platform").GetString() != "windows-x64") throw new InvalidDataException();
-        string v = root.GetProperty("version").GetString()!, m = root.GetProperty("minVersion").GetString()!;
-        long n = root.GetProperty("size").GetInt64(); string h = root.GetProperty("sha256").GetString()!;
-        if (Version(m) < new Version(0, 3, 22) || Version(v) <= Version(m) || n < 1024 || n > MaxSize ||
-            !Regex.IsMatch(h, "\\A[0-9a-f]{64}\\z")) throw new InvalidDataException();
-        return new UpdateManifest(v, m, n, h);
+        string version = root.GetProperty("version").GetString()!, minVersion = root.GetProperty("minVersion").GetString()!;
+        long size = root.GetProperty("size").GetInt64(); string sha256 = root.GetProperty("sha256").GetString()!;
+        if (Version(minVersion) < new Version(0, 3, 22) || Version(version) <= Version(minVersion) || size < 1024 || size > MaxSize ||
+            !Regex.IsMatch(sha256, "\\A[0-9a-f]{64}\\z")) throw new InvalidDataException();
+        return new UpdateManifest(version, minVersion, size, sha256);
     }
     internal static void CheckUpgrade(UpdateManifest manifest, string current)
     {
