@@ -50,7 +50,7 @@ internal static class AgentUpdates{
             var dataSpace=new DriveInfo(Path.GetPathRoot(Root)!);var appSpace=new DriveInfo(Path.GetPathRoot(DeviceConfig.InstalledExe)!);
             long needed=parsed.Size*3+64L*1024*1024;
             if(dataSpace.AvailableFreeSpace<needed||appSpace.AvailableFreeSpace<needed)throw new IOException("Insufficient update space.");
-            foreach(var old2 in Directory.EnumerateDirectories(Root))if(UpdatePolicy.JobId(Path.GetFileName(old2))&&Path.GetFileName(old2)!=old?.JobId){NoLinks(old2);Directory.Delete(old2,true);}
+            foreach(var stale in Directory.EnumerateDirectories(Root))if(UpdatePolicy.JobId(Path.GetFileName(stale))&&Path.GetFileName(stale)!=old?.JobId){NoLinks(stale);Directory.Delete(stale,true);}
             string folder=JobPath(job);NoLinks(folder);Directory.CreateDirectory(folder);
             await File.WriteAllBytesAsync(Path.Combine(folder,"manifest.json"),manifest,cancel);
             await File.WriteAllBytesAsync(Path.Combine(folder,"manifest.sig"),signature,cancel);
