@@ -56,10 +56,10 @@ internal static class SasPolicy
         {
             Demand(authorised);
             using var local = open(false) ?? throw new UnauthorizedAccessException();
-            var localValue = local.Read();
-            if (localValue is not null)
+            var value = local.Read();
+            if (value is not null)
             {
-                Demand(localValue);
+                Demand(value);
                 Demand(authorised);
                 Demand(local.Read());
                 send();
@@ -70,9 +70,9 @@ internal static class SasPolicy
             try
             {
                 Demand(authorised);
-                localValue = global.Read();
-                if (localValue is null) { global.EnableServices(); changed = true; }
-                else Demand(localValue);
+                value = global.Read();
+                if (value is null) { global.EnableServices(); changed = true; }
+                else Demand(value);
                 Demand(authorised);
                 Demand(global.Read());
                 send();
