@@ -123,8 +123,8 @@ internal static class WindowsSessions
         if (desktop == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error());
         try
         {
-            var name = SignInFailure.ClassifyDesktop(ObjectName(desktop));
-            if (name is not null) throw new SignInDesktopCheckException(name);
+            var check = SignInFailure.ClassifyDesktop(ObjectName(desktop));
+            if (check is not null) throw new SignInDesktopCheckException(check);
             var input = ReceivingInput(desktop);
             if (input != true) throw new SignInDesktopCheckException(input is null ? "desktop_input_unavailable" : "winlogon_not_input");
             if (!SignInDesktopPolicy.Allows(session, current.SessionId, Read(session)?.SignIn == true, ObjectName(GetProcessWindowStation()), ObjectName(desktop), ReceivingInput(desktop))) throw new SignInDesktopCheckException("desktop_changed");
