@@ -101,7 +101,7 @@ internal sealed class SignInHost : IDisposable
                 var current = observe();
                 if (transition != null || current?.SignIn != true)
                 {
-                    transition ??= new SignInTransition(_target.Id, Environment.TickCount64, 30000);
+                    transition ??= new SignInTransition(_target.Id, Environment.TickCount64, SignInTransition.TimeoutMilliseconds);
                     var transitionResult = transition.Observe(Environment.TickCount64, true, current);
                     confirmedBeforeExit = transitionResult == SignInTransitionResult.Unlocked;
                     if (transitionResult != SignInTransitionResult.Waiting) break;
@@ -130,7 +130,7 @@ internal sealed class SignInHost : IDisposable
                             && (reason == "desktop_unlocked" || reason == "desktop_transition"
                                 || reason == "desktop_unavailable" || reason == "connection_failed"))
                         {
-                            transition ??= new SignInTransition(_target.Id, Environment.TickCount64, 30000);
+                            transition ??= new SignInTransition(_target.Id, Environment.TickCount64, SignInTransition.TimeoutMilliseconds);
                         }
                         else
                         {
@@ -198,7 +198,7 @@ internal sealed class SignInHost : IDisposable
                         if (!helperReady || transitionStage == null
                             || !SignInTransition.IsNotice(transitionStage, transitionCode)) throw new InvalidDataException();
                         trace.Note(SignInTraceEvent.TransitionNotice, transitionStage, transitionCode);
-                        transition ??= new SignInTransition(_target.Id, Environment.TickCount64, 30000);
+                        transition ??= new SignInTransition(_target.Id, Environment.TickCount64, SignInTransition.TimeoutMilliseconds);
                         deferredFailure = transitionStage == "desktop_check"
                             || (destination?.Enabled ?? false)
                             ? new SignInFailure("unlock_confirmation")
@@ -228,7 +228,7 @@ internal sealed class SignInHost : IDisposable
         catch (Exception error) when (helperReady && error is IOException)
         {
             trace.Note(SignInTraceEvent.HelperPipeClosed);
-            transition ??= new SignInTransition(_target.Id, Environment.TickCount64, 30000);
+            transition ??= new SignInTransition(_target.Id, Environment.TickCount64, SignInTransition.TimeoutMilliseconds);
             deferredFailure ??= new SignInFailure(SignInFailure.Normalise(stage), ErrorCode(error));
         }
         catch (Exception error) { Fail(stage, ErrorCode(error)); }
