@@ -946,7 +946,7 @@ internal sealed partial class AgentForm : Form
         _consent.Visible = false;
         _stop.Enabled = false;
         _status.Text = reason + " Your screen is not being shared.";
-        _status.ForeColor = Color.FromArgb(38, 82, 72);
+        _status.ForeColor = Brand.Teal;
         Text = IdleTitle;
         if (_unattended) UpdateCompanionStatus();
         _server.Enabled = true; _code.Enabled = true; _connect.Enabled = true;
