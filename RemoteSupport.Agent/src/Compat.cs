@@ -1,6 +1,6 @@
 /*
  * net48 compatibility for the agent: what .NET 5+ gives and neither .NET
- * Framework 4.8 nor Polyfill does. The first commit's calls stay as written.
+ * Framework 4.8 nor Polyfill does, so the calls elsewhere are written as for .NET 5+.
  */
 using System.Diagnostics;
 using System.Formats.Asn1;
