@@ -184,7 +184,7 @@ internal static partial class ClientSetup
         try
         {
             using RegistryKey policy = p.Machine.CreateSubKey(PolicyKey)!;
-            if ((policy.GetValue("SoftwareSASGeneration") is not int n || n == 0))
+            if (policy.GetValue("SoftwareSASGeneration") is not int n || n == 0)
             {
                 policy.SetValue("SoftwareSASGeneration", 1, RegistryValueKind.DWord);
             }
@@ -220,11 +220,11 @@ internal static partial class ClientSetup
         // A copy already running from the install folder does not put its own file there again.
         string exe = Path.Combine(dir, "RemoteSupport.Client.exe");
         bool alreadyThere = string.Equals(p.ThisExe, exe, StringComparison.OrdinalIgnoreCase);
-        foreach (string p1 in Programs)
+        foreach (string program in Programs)
         {
-            if (!alreadyThere || p1 != "RemoteSupport.Client")
+            if (!alreadyThere || program != "RemoteSupport.Client")
             {
-                MakeWay(Path.Combine(dir, p1 + ".exe"));
+                MakeWay(Path.Combine(dir, program + ".exe"));
             }
         }
 
@@ -384,7 +384,7 @@ internal static partial class ClientSetup
     /// <summary>Puts it off exactly as it went on. Every step is attempted, so that one that is already done does not stop the rest.</summary>
     public static void Remove(string installDir, int waitFor, Places p, Log log)
     {
-        void Fv(string what, Action step)
+        void Attempt(string what, Action step)
         {
             try
             {
@@ -409,21 +409,21 @@ internal static partial class ClientSetup
 
         if (waitFor > 0)
         {
-            try { using Process p2 = Process.GetProcessById(waitFor); p2.WaitForExit(15000); } catch { }
+            try { using Process asker = Process.GetProcessById(waitFor); asker.WaitForExit(15000); } catch { }
         }
 
-        Fv("The monthly health check", () => RemoveHealthCheck(dir, p, log));
-        Fv("Stopping the agent", () => p.StopService(p.ServiceName));
-        Fv("Removing the agent service", () =>
+        Attempt("The monthly health check", () => RemoveHealthCheck(dir, p, log));
+        Attempt("Stopping the agent", () => p.StopService(p.ServiceName));
+        Attempt("Removing the agent service", () =>
         {
             if (!p.DeleteService(p.ServiceName))
             {
                 log.Say("The agent service could not be removed.");
             }
         });
-        Fv("Installed apps", () => p.Machine.DeleteSubKeyTree(AppsKey, false));
-        Fv("Stopping the programs", () => p.StopPrograms([Environment.ProcessId]));
-        Fv("The logon entry", () =>
+        Attempt("Installed apps", () => p.Machine.DeleteSubKeyTree(AppsKey, false));
+        Attempt("Stopping the programs", () => p.StopPrograms([Environment.ProcessId]));
+        Attempt("The logon entry", () =>
         {
             using RegistryKey? run = p.Machine.OpenSubKey(RunKey, true);
             foreach (string v in RunValues)
@@ -435,7 +435,7 @@ internal static partial class ClientSetup
         {
             foreach (string link in new[] { Launcher.SafeName(product) + ".lnk", LegacyShortcut })
             {
-                Fv("A shortcut", () =>
+                Attempt("A shortcut", () =>
                 {
                     if (Directory.Exists(s))
                     {
@@ -450,7 +450,7 @@ internal static partial class ClientSetup
         string above = Path.GetDirectoryName(dir)!;
         if (p.ThisExe.StartsWith(dir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && File.Exists(p.ThisExe))
         {
-            Fv("This program's own file", () =>
+            Attempt("This program's own file", () =>
             {
                 string aside = Path.Combine(above, "removed-" + Guid.NewGuid().ToString("N")[..8] + ".tmp");
                 File.Move(p.ThisExe, aside);
@@ -459,7 +459,7 @@ internal static partial class ClientSetup
             });
         }
 
-        Fv("The program's folder", () => Patiently(() =>
+        Attempt("The program's folder", () => Patiently(() =>
         {
             if (Directory.Exists(dir))
             {
@@ -469,7 +469,7 @@ internal static partial class ClientSetup
 
         // The logs are kept beside the program's data, with the time of the removal in their names.
         string data = Path.Combine(p.ProgramData, "RemoteSupport");
-        Fv("Keeping the logs", () =>
+        Attempt("Keeping the logs", () =>
         {
             if (!Directory.Exists(data))
             {
@@ -485,7 +485,7 @@ internal static partial class ClientSetup
                     Path.GetFileNameWithoutExtension(logFile) + "-" + stamp + Path.GetExtension(logFile)), true);
             }
         });
-        Fv("The program's data", () =>
+        Attempt("The program's data", () =>
         {
             if (Directory.Exists(data))
             {
