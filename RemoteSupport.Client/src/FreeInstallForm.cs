@@ -70,9 +70,9 @@ public sealed class FreeInstallForm : Form
         int btnH = TextRenderer.MeasureText("Ag", _t.ButtonFont).Height + 18;
         int inner = 560 - canvas.Padding.Horizontal - card.Padding.Horizontal;
 
-        Label Caption(string cb) => new()
+        Label Caption(string text) => new()
         {
-            Text = cb, Dock = DockStyle.Top, Font = _t.BodyBold, ForeColor = _t.Ink,
+            Text = text, Dock = DockStyle.Top, Font = _t.BodyBold, ForeColor = _t.Ink,
             BackColor = Color.Transparent, UseMnemonic = false, TextAlign = ContentAlignment.BottomLeft,
             Padding = new Padding(0, 0, 0, 4), Height = TextRenderer.MeasureText("Ag", _t.BodyBold).Height + 12
         };
@@ -169,7 +169,7 @@ public sealed class FreeInstallForm : Form
             var who = await FreeSetup.WaitForIdentityAsync(TimeSpan.FromSeconds(45));
             if (who is null) return "The support service did not start. Restart the computer and run this again.";
             return await FreeSetup.SetPasswordAsync(_brand.ServerUrl, _brand.TenantKey, who, pw,
-                TimeSpan.FromSeconds(45), Log: null,
+                TimeSpan.FromSeconds(45), log: null,
                 onUntrustedEndpoint: w => _awaitingConfirm = w);
         };
         SetAttendedOnly = async () =>
@@ -177,7 +177,7 @@ public sealed class FreeInstallForm : Form
             var who = await FreeSetup.WaitForIdentityAsync(TimeSpan.FromSeconds(45));
             if (who is null) return "The support service did not start. Restart the computer and run this again.";
             return await FreeSetup.SetAttendedOnlyAsync(_brand.ServerUrl, _brand.TenantKey, who,
-                TimeSpan.FromSeconds(45), Log: null);
+                TimeSpan.FromSeconds(45), log: null);
         };
     }
 
@@ -196,8 +196,7 @@ public sealed class FreeInstallForm : Form
         if (problem.Length > 0) { SetStatus(problem, bad: true); return; }
 
         _busy = true;
-        var go = _go;
-        _pw.Enabled = _again.Enabled = go.Enabled = false;
+        _pw.Enabled = _again.Enabled = _go.Enabled = false;
         try
         {
             // BEFORE anything is installed: the plan decides whether this computer may be added.

@@ -50,11 +50,11 @@ internal static class FreeSetup
     /// console as the same machine (it was on the list before).
     /// </summary>
     public static async Task<string?> SetPasswordAsync(string serverUrl, string tenantKey, DeviceIdentity who,
-        string password, TimeSpan timeout, ClientSetup.Log? Log, Action<bool> onUntrustedEndpoint)
+        string password, TimeSpan timeout, ClientSetup.Log? log, Action<bool> onUntrustedEndpoint)
     {
         (bool done, JsonElement answer, string problem) = await UntilKnownAsync(
             DownloadIdentity.HttpOrigin(serverUrl) + "/api/free/password",
-            new { tenantKey, deviceId = who.DeviceId, password }, timeout, Log);
+            new { tenantKey, deviceId = who.DeviceId, password }, timeout, log);
         if (!done)
         {
             return problem;
@@ -63,7 +63,7 @@ internal static class FreeSetup
         onUntrustedEndpoint(answer.ValueKind == JsonValueKind.Object
                             && answer.TryGetProperty("awaitingConfirm", out JsonElement confirm)
                             && confirm.ValueKind == JsonValueKind.True);
-        Log?.Say("The unattended password is set.");
+        log?.Say("The unattended password is set.");
         return "";
     }
 
@@ -72,17 +72,17 @@ internal static class FreeSetup
     /// "" when the server took it, otherwise why not.
     /// </summary>
     public static async Task<string?> SetAttendedOnlyAsync(string serverUrl, string tenantKey, DeviceIdentity who,
-        TimeSpan timeout, ClientSetup.Log? Log)
+        TimeSpan timeout, ClientSetup.Log? log)
     {
         (bool done, _, string problem) = await UntilKnownAsync(
             DownloadIdentity.HttpOrigin(serverUrl) + "/api/free/attended-only",
-            new { tenantKey, deviceId = who.DeviceId }, timeout, Log);
+            new { tenantKey, deviceId = who.DeviceId }, timeout, log);
         if (!done)
         {
             return problem;
         }
 
-        Log?.Say("This computer asks whoever is at it before each connection.");
+        log?.Say("This computer asks whoever is at it before each connection.");
         return "";
     }
 
