@@ -317,29 +317,29 @@ public sealed class MainForm : Form
         var trayIcon = BrandIcon.Load(_brand);
         _tray = new NotifyIcon { Text = _brand.CompanyName + " " + _brand.ProductName, Visible = true, Icon = trayIcon ?? SystemIcons.Application };
         if (trayIcon is not null) Icon = trayIcon;
-        var traycx = ThemedMenus.Themed(new ContextMenuStrip { Font = _t.Body }, _t);
+        var trayMenu = ThemedMenus.Themed(new ContextMenuStrip { Font = _t.Body }, _t);
         _requestItem = new("Request Support", null, (_, _) => ToggleRequest());
-        traycx.Items.Add(_requestItem);
-        traycx.Items.Add("Chat with a Technician", null, (_, _) => Chat.Open());
+        trayMenu.Items.Add(_requestItem);
+        trayMenu.Items.Add("Chat with a Technician", null, (_, _) => Chat.Open());
 
         // The menu item and the window's checkbox are the same switch seen
         // from two places (UpdateUnattendedUi), which is why this one is
         // CheckOnClick-off and reacts to its own click exactly once.
         _unattendedItem = new ToolStripMenuItem("Allow unattended access") { CheckOnClick = false, Enabled = false };
         _unattendedItem.Click += (_, _) => _unattendedBox.Checked = !_unattendedBox.Checked;
-        traycx.Items.Add(_unattendedItem);
+        trayMenu.Items.Add(_unattendedItem);
         _passwordItem = new ToolStripMenuItem("Unattended password…") { Enabled = false };
         _passwordItem.Click += (_, _) => AskUnattendedPassword();
-        traycx.Items.Add(_passwordItem);
+        trayMenu.Items.Add(_passwordItem);
         _outsiderItem = new ToolStripMenuItem("Let someone else connect…") { Visible = false };
         _outsiderItem.Click += (_, _) => OpenOutsiderCode();
-        traycx.Items.Add(_outsiderItem);
-        traycx.Items.Add(new ToolStripSeparator());
+        trayMenu.Items.Add(_outsiderItem);
+        trayMenu.Items.Add(new ToolStripSeparator());
 
         // Downloaded rather than installed: there is nothing to uninstall.
         if (!Launcher.IsDownloadedCopy)
-            traycx.Items.Add("Uninstall…", null, (_, _) => _ = UninstallAsync());
-        traycx.Items.Add("Exit", null, async (_, _) =>
+            trayMenu.Items.Add("Uninstall…", null, (_, _) => _ = UninstallAsync());
+        trayMenu.Items.Add("Exit", null, async (_, _) =>
         {
             // Tell the server this machine is going before it goes. Best-effort,
             // and against a short deadline so Exit stays quick.
@@ -349,7 +349,7 @@ public sealed class MainForm : Form
             _cts.Cancel();
             Application.Exit();
         });
-        _tray.ContextMenuStrip = traycx;
+        _tray.ContextMenuStrip = trayMenu;
         UpdateUnattendedUi();
         _tray.DoubleClick += (_, _) => ShowWindow();
 
@@ -812,9 +812,8 @@ public sealed class MainForm : Form
         // request dialog covers the screen, and attached to the request if
         // one is asked for.
         using var snap = ScreenSnap.Take(Visible ? this : null);
-        var req = new RequestDialog(_contactName, _t, _brand, snap, LastContact.EmailFor(_contactName, GivenPerson.Installed()))
+        using var dlg = new RequestDialog(_contactName, _t, _brand, snap, LastContact.EmailFor(_contactName, GivenPerson.Installed()))
         { StartPosition = Visible ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen };
-        using var dlg = req;
         if (dlg.ShowDialog(Visible ? this : null) != DialogResult.OK) return;
 
         _contactName = string.IsNullOrWhiteSpace(dlg.ContactName) ? Environment.UserName : dlg.ContactName;
