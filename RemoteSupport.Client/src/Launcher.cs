@@ -54,18 +54,18 @@ public static class Launcher
 
         var byFile = DownloadIdentity.SlugFromFileName(exePath);
         var last = ReadLast();
-        var running = last?.Server is { Length: > 0 } s ? s : ClientPayload.DefaultServer();
+        var fallbackServer = last?.Server is { Length: > 0 } s ? s : ClientPayload.DefaultServer();
 
         if (slug is not null && server is not null)
             return new Identity(server, slug, "the address it was downloaded from");
-        if (byFile is not null && running.Length > 0)
-            return new Identity(DownloadIdentity.HttpOrigin(server ?? running), byFile, "its file name");
+        if (byFile is not null && fallbackServer.Length > 0)
+            return new Identity(DownloadIdentity.HttpOrigin(server ?? fallbackServer), byFile, "its file name");
         if (last is not null)
             return last with { How = "the last company used on this PC" };
 
         var code = (ask() ?? "").Trim().ToLowerInvariant();
-        if (!DownloadIdentity.IsSlug(code) || running.Length == 0) return null;
-        return new Identity(DownloadIdentity.HttpOrigin(running), code, "the code typed in");
+        if (!DownloadIdentity.IsSlug(code) || fallbackServer.Length == 0) return null;
+        return new Identity(DownloadIdentity.HttpOrigin(fallbackServer), code, "the code typed in");
     }
 
     private static Identity? ReadLast()
