@@ -21,8 +21,8 @@ static class Program
         }
 
         // Setup steps; when one of them ran, its exit code ends the program.
-        var cont = ClientSetup.Run(args);
-        if (cont is not null) { Environment.ExitCode = cont.Value; return; }
+        var setupExit = ClientSetup.Run(args);
+        if (setupExit is not null) { Environment.ExitCode = setupExit.Value; return; }
 
         // Helpers for the build and for support, never shown to someone using it.
         if (args.Length >= 2 && args[0] is "--identify" or "--unpack" or "--stage-install")
