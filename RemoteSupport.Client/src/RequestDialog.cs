@@ -117,10 +117,10 @@ public sealed class RequestDialog : Form
             int besideW = Math.Max(60, ClientSize.Width - 2 * bg.Padding.Left - 2 * card.Padding.Left - (pw + 2) - 12);
             // The tallest of the three notes sets the height beside the picture, so changing
             // the note never changes the size of the dialog.
-            int noteW = new[] {
+            int tallestNoteH = new[] {
                 (NoteTaken, t.Small), (NoteDesktop, _noteBold), (NoteNone, t.Small) }
                 .Max(n => TextRenderer.MeasureText(n.Item1, n.Item2, new Size(besideW, int.MaxValue), TextFormatFlags.WordBreak).Height + 4);
-            int bodyH = Math.Max(ph, noteW + 8 + btnH);
+            int bodyH = Math.Max(ph, tallestNoteH + 8 + btnH);
             shotRow = new Panel { Dock = DockStyle.Bottom, Height = 6 + checkH + 6 + bodyH + 6, BackColor = Color.Transparent };
             void Place()
             {
