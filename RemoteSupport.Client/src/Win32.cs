@@ -53,7 +53,7 @@ public static class UnattendedWording
               ? "Technicians can only connect when you ask for support. (The background service on this computer is not running, so unattended access would not work yet either.)"
               : "Technicians can only connect when you ask for support.";
 
-        var asking = usable
+        var menuText = usable
                          ? carried
                            ? on && until.Length > 0 ? "Allow unattended access — " + until : "Allow unattended access"
                            : "Allow unattended access — the background service is not running"
@@ -62,7 +62,7 @@ public static class UnattendedWording
                            : !connected
                              ? "Allow unattended access — not connected to the server"
                              : "Allow unattended access — waiting for the server";
-        return new UnattendedUi(usable, note, asking);
+        return new UnattendedUi(usable, note, menuText);
     }
 
     /// <summary>
