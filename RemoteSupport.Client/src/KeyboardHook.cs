@@ -36,9 +36,9 @@ internal class KeyboardHook
     [DllImport("user32.dll")]
     private static extern IntPtr SetWindowsHookEx(int idHook, KeyboardHookProc callback, IntPtr hInstance, uint threadId);
     [DllImport("user32.dll")]
-    private static extern bool UnhookWindowsHookEx(IntPtr hInstance);
+    private static extern bool UnhookWindowsHookEx(IntPtr hhk);
     [DllImport("user32.dll")]
-    private static extern int CallNextHookEx(IntPtr idHook, int nCode, int wParam, ref KeyboardHookStruct lParam);
+    private static extern int CallNextHookEx(IntPtr hhk, int nCode, int wParam, ref KeyboardHookStruct lParam);
     [DllImport("kernel32.dll")]
     private static extern IntPtr LoadLibrary(string lpFileName);
 
