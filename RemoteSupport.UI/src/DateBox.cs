@@ -313,19 +313,19 @@ public sealed partial class CalendarView : Control
                 TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
         }
 
-        DateTime day0 = FirstShown;
+        DateTime date = FirstShown;
         // Always 42 days, so every month fills the same fixed height and spills into its
         // neighbours.
         for (int row = 0; row < 6; row++)
-            for (int col = 0; col < 7; col++, day0 = day0.AddDays(1))
+            for (int col = 0; col < 7; col++, date = date.AddDays(1))
             {
                 Rectangle r = Rectangle.Inflate(CellRect(col, row), -2, -2);
-                bool chosen = day0 == _chosen;
+                bool chosen = date == _chosen;
                 // The keyboard day is marked only while the calendar has the focus.
-                bool holder = day0 == _cursor && Focused;
+                bool atCursor = date == _cursor && Focused;
                 bool hot = _hoverCell == new Point(col, row);
                 // Days from the neighbouring months are muted.
-                Color ink = day0.Month == _month.Month ? _t.Ink : _t.Muted;
+                Color ink = date.Month == _month.Month ? _t.Ink : _t.Muted;
 
                 using (GraphicsPath p = Theme.RoundedPath(r, Math.Min(r.Height / 2, 10)))
                 {
@@ -335,7 +335,7 @@ public sealed partial class CalendarView : Control
                         g.FillPath(fill, p);
                         ink = Theme.On(_t.Accent);
                     }
-                    else if (hot || holder)
+                    else if (hot || atCursor)
                     {
                         using var wash = new SolidBrush(_t.SurfaceAlt);
                         g.FillPath(wash, p);
@@ -343,10 +343,10 @@ public sealed partial class CalendarView : Control
                     }
                     // Today gets a ring unless it is the chosen day, whose fill already stands
                     // out.
-                    if (day0 == DateTime.Today && !chosen)
+                    if (date == DateTime.Today && !chosen)
                         using (var ring = new Pen(_t.Purple, 1.4f)) g.DrawPath(ring, p);
-                    TextRenderer.DrawText(g, day0.Day.ToString(CultureInfo.CurrentCulture),
-                        day0 == _chosen ? _t.BodyBold : _t.Body, r, ink,
+                    TextRenderer.DrawText(g, date.Day.ToString(CultureInfo.CurrentCulture),
+                        date == _chosen ? _t.BodyBold : _t.Body, r, ink,
                         TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
                 }
             }
