@@ -118,7 +118,7 @@ public class HostTests(StandInServer server)
         var id = DeviceIdentity.LoadOrCreate().DeviceId;
         var start = JsonDocument.Parse(Tech(id, "session/start", new { technicianName = "Sam Taylor" })).RootElement;
         string[] Args(string token) => ["--server", BrandUtil.WsBase(server.Origin), "--session", start.GetProperty("sessionId").GetString()!,
-            "--token", token, "--consent", "auto", "--tech", "Sam Taylor"];
+            "--token", token, "--consent", "auto", "--tech", "Sam Taylor", "--notice"];
         var home = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "rs-host-" + Guid.NewGuid().ToString("N"))).FullName;
 
         // A Host with another token is refused and ends.

@@ -31,6 +31,7 @@ public sealed class ControlledNotice : IDisposable
     nint _font;
     readonly Dictionary<nint, int> _px = new();
     WndProc? _proc; // GC: must stay rooted for as long as native code can call it
+    ushort _atom; // the window class while it is registered, so DestroyAll unregisters only what Build registered
     // The window class's name carries the process id.
     static readonly string ClassName = "RsNotice" + Environment.ProcessId;
 
@@ -191,7 +192,7 @@ public sealed class ControlledNotice : IDisposable
             lpfnWndProc = Marshal.GetFunctionPointerForDelegate(_proc),
             hInstance = inst, lpszClassName = ClassName, hCursor = LoadCursor(0, 32512),
         };
-        RegisterClassEx(ref wc);
+        _atom = RegisterClassEx(ref wc);
 
 var bars = new List<Rectangle>();
         bool allExcluded = true;
@@ -251,7 +252,7 @@ bars.Add(bar);
         List<nint> hs;
         lock (_lock) { hs = _windows.ToList(); _windows.Clear(); }
         foreach (var h in hs) DestroyWindow(h);
-        UnregisterClass(ClassName, GetModuleHandle(null));
+        if (_atom != 0) { UnregisterClass(ClassName, GetModuleHandle(null)); _atom = 0; }
         _px.Clear(); // keyed by window handle, so stale ones can never be looked up again
         if (_font != 0) { DeleteObject(_font); _font = 0; }
     }
